@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+namespace BelnoTo.WawiCutWrite
+{
+    // Manager zur Prüfung auf neue WawiCut-Releases via WebApp-API
+    public static class ReleaseManager
+    {
+        // URL zur WebApp-API
+        private static readonly string BaseUrl = "https://release-api.example/";
+        private static readonly string ApiKey = "YOUR_API_KEY";
+
+        // Ruft die Liste der WawiCut-Releases von der API ab
+        public static async Task<List<CyvinixRelease>> GetReleases()
+        {
+            // A new client per call; the API key header is set on each one because nothing is
+            // shared between calls.
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Add("X-Api-Key", ApiKey);
+                // BaseUrl already ends in "/", so the joined URL contains a double slash before
+                // the path.
+                var url = BaseUrl + "/WawiRelease/getWawiReleaseList";
+                var response = await client.GetAsync(url);
+                // Wirft bei HttpStatusCode != 20x eine Exception
+                response.EnsureSuccessStatusCode();
+                // Deserialisieren
+                var json = await response.Content.ReadAsStringAsync();
+                // Deserialisation is case-sensitive by default, so the JSON property names must
+                // match the CyvinixRelease properties exactly; a body of "null" yields null.
+                var releases = JsonSerializer.Deserialize<List<CyvinixRelease>>(json);
+                return releases;
+            }
+        }
+
+        // Ruft die Liste aller Änderungen von der API ab
+        public static async Task<List<CyvinixChange>> GetChanges()
+        {
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Add("X-Api-Key", ApiKey);
+                var url = BaseUrl + "/WawiChange/getWawiChangeList";
+                var response = await client.GetAsync(url);
+                response.EnsureSuccessStatusCode();
+                // Deserialisieren
+                var json = await response.Content.ReadAsStringAsync();
+                var changes = JsonSerializer.Deserialize<List<CyvinixChange>>(json);
+                return changes;
+            }
+        }
+
+        // Ruft die Änderungen zu einem bestimmten Release ab
+        public static async Task<List<CyvinixChange>> GetChanges(int releaseId)
+        {
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Add("X-Api-Key", ApiKey);
+                // The release id is appended as a query parameter to the same endpoint that
+                // GetChanges() calls without one.
+                var url = $"{BaseUrl}/WawiChange/getWawiChangeList?releaseId={releaseId}";
+                var response = await client.GetAsync(url);
+                response.EnsureSuccessStatusCode();
+                var json = await response.Content.ReadAsStringAsync();
+                var changes = JsonSerializer.Deserialize<List<CyvinixChange>>(json);
+                return changes;
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows;
+
+namespace BelnoTo.WawiCutWrite
+{
+
+    public partial class LoadingWindow : Window
+    {
+        public LoadingWindow()
+        {
+            // Loads the markup from loadingwindow.xaml; without it the window stays blank.
+            InitializeComponent();
+        }
+    }
+}
