@@ -117,7 +117,7 @@ namespace BelnoTo.WawiCutWrite
             {
                 var json = JsonSerializer.Serialize(_usageCounters, new JsonSerializerOptions { WriteIndented = true });
                 // Write errors are swallowed; the counts remain in memory for this session only.
-                // The target folder is not created here.
+                Directory.CreateDirectory(Path.GetDirectoryName(UsageCounterPath)!);
                 File.WriteAllText(UsageCounterPath, json);
             }
             catch { }

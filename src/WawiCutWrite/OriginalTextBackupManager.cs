@@ -1,4 +1,4 @@
-using BelnoTo.WawiCutWrite.Logging;
+﻿using BelnoTo.WawiCutWrite.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,11 +65,11 @@ namespace BelnoTo.WawiCutWrite
                 }
             }
 
-            // The number counts only non-original entries, so with "Original", "Version 1" and
-            // "Version 2" stored the new label is "Version 3".
+            // The number follows the highest "Version N" kept, so with "Original", "Version 1" and
+            // "Version 2" stored the new label is "Version 3", also after old entries were dropped.
             int versionCount = 0;
             if (existing?.Versions != null)
-                versionCount = existing.Versions.Count(v => v.VersionLabel != "Original");
+                versionCount = existing.Versions.Select(v => int.TryParse(v.VersionLabel.Replace("Version ", ""), out var n) ? n : 0).DefaultIfEmpty(0).Max();
             string label = $"Version {versionCount + 1}";
 
             SaveVersion(artikelnummer, kSprache, kPlattform, kShop, shortDesc, longDesc, titleTag, metaDesc, label);

@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using ElriNexTextStyleCrawlAI.Models.AI;
-using WawiCreatorSuite.Properties;
 using BelnoTo.WawiCutWrite.Logging;
 
 namespace BelnoTo.WawiCreatorSuite.Manager

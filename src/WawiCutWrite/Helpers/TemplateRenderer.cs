@@ -170,7 +170,7 @@ public static class TemplateRenderer
         return html;
     }
 
-    private static string ProcessSimpleLoop(string html, string key, List<string> items)
+    private static string ProcessSimpleLoop(string html, string key, List<string> items, bool allowHtml = false)
     {
         var escapedKey = Regex.Escape(key);
         var pattern = $@"\{{\{{@{escapedKey}\}}\}}\s*(.*?)\s*\{{\{{/@{escapedKey}\}}\}}";
@@ -187,7 +187,7 @@ public static class TemplateRenderer
 
         foreach (var item in items)
         {
-            var block = blockTemplate.Replace("{{.}}", EscapeHtml(item));
+            var block = blockTemplate.Replace("{{.}}", allowHtml ? SanitizeHtml(item) : EscapeHtml(item));
             sb.Append(block);
         }
 
@@ -240,8 +240,9 @@ public static class TemplateRenderer
     {
         if (specs != null)
         {
-            html = ProcessSimpleLoop(html, "tech.left", specs.LeftItems);
-            html = ProcessSimpleLoop(html, "tech.right", specs.RightItems);
+            // Spec items keep their inline HTML (<strong>Gewicht:</strong>), like section list items.
+            html = ProcessSimpleLoop(html, "tech.left", specs.LeftItems, allowHtml: true);
+            html = ProcessSimpleLoop(html, "tech.right", specs.RightItems, allowHtml: true);
             html = html.Replace("{{tech.title}}", EscapeHtml(specs.Title));
         }
         else
