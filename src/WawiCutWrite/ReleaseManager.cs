@@ -9,7 +9,7 @@ namespace BelnoTo.WawiCutWrite
     public static class ReleaseManager
     {
         // URL zur WebApp-API
-        private static readonly string BaseUrl = "https://release-api.example/";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("WCS_RELEASE_API_URL") ?? "https://release-api.example/";
         private static readonly string ApiKey = "YOUR_API_KEY";
 
         // Ruft die Liste der WawiCut-Releases von der API ab

@@ -16,7 +16,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
     /// </summary>
     public class AiApiService
     {
-        public static readonly string ProxyUrl = "https://www.creator-proxy.example/api/claude-proxy-wcw.php";
+        public static readonly string ProxyUrl = Environment.GetEnvironmentVariable("WCS_PROXY_URL") ?? "https://www.creator-proxy.example/api/claude-proxy-wcw.php";
 
         // Model-Konstanten
         public const string ModelStandard = "claude-haiku";   // Standard: 1 Wort = 1 Credit
@@ -126,18 +126,20 @@ namespace BelnoTo.WawiCreatorSuite.Manager
         public static async Task<AiResult> CallStandard(
             string systemPrompt,
             string userPrompt,
-            string model = ModelStandard,
+            string preferredModel = ModelStandard,
             string reasoningEffort = "medium",
             int timeoutMinutes = 2,
-            CancellationToken ct = default)
+            CancellationToken ct = default,
+            int maxRetries = 0)
         {
             // Every exception, including cancellation and timeout, becomes a failed AiResult, so
-            // callers check Success instead of catching.
+            // callers check Success instead of catching. A failure is tried again maxRetries times.
+            for (int attempt = 0; ; attempt++)
             try
             {
                 var requestBody = new Dictionary<string, object>
                 {
-                    ["model"] = model,
+                    ["model"] = preferredModel,
                     ["messages"] = new[]
                     {
                         new { role = "system", content = systemPrompt },
@@ -154,6 +156,9 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                     Success = true,
                     Content = content?.Trim() ?? ""
                 };
+            }
+            catch (Exception) when (attempt < maxRetries && !ct.IsCancellationRequested)
+            {
             }
             catch (Exception ex)
             {

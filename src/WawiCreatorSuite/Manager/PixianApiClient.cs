@@ -14,7 +14,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
     public static class PixianApiClient
     {
         // Routet über den Proxy.
-        private const string ProxyUrl = "https://www.creator-proxy.example/api/pixian.php";
+        private static readonly string ProxyUrl = Environment.GetEnvironmentVariable("WCS_PIXIAN_URL") ?? "https://www.creator-proxy.example/api/pixian.php";
         private const string ClientKey = "YOUR_CLIENT_KEY";
 
         public static async Task<(BitmapImage resultImage, string errorMessage)> RemoveBackgroundAsync(BitmapImage image)
