@@ -1,9 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using BelnoTo.WawiCutWrite.BusinessLogic;
-using BelnoTo.WawiCutWrite.Data;
-using BelnoTo.WawiCutWrite.GUI;
 using BelnoTo.WawiCutWrite.Logging;
 using System;
 using System.Net.Http;

@@ -10,10 +10,7 @@ using System.Windows.Input;
 using Microsoft.Data.SqlClient;
 using Microsoft.Web.WebView2.Wpf;
 using BelnoTo.WawiCutWrite.Behaviors;
-using BelnoTo.WawiCutWrite.Functions;
 using BelnoTo.WawiCutWrite.Logging;
-using WawiForm;
-using static BelnoTo.SolutionGlobal;
 
 namespace BelnoTo.WawiCutWrite
 {

@@ -117,6 +117,11 @@ namespace BelnoTo.WawiCutWrite
             shopAnalyseTabItem = new TabItem { Header = "Shop-Analyse", Content = shopAnalyseTab, IsEnabled = false };
             tabs.Items.Add(shopAnalyseTabItem);
 
+            // Artikel-Readiness-Tab (10-Kriterien-Analyse und Verbesserung)
+            wawiReadinessArticleTab = new WawiReadinessArticleTab(this);
+            readinessArticleTab = new TabItem { Header = "Artikel-Readiness", Content = wawiReadinessArticleTab, IsEnabled = false };
+            tabs.Items.Add(readinessArticleTab);
+
             wawiArticleCleanHtmlTab = new WawiArticleCleanHTML(this);
             cleanHtmlTab = new TabItem { Header = "HTML-Bereinigung", Content = wawiArticleCleanHtmlTab, IsEnabled = false };
             tabs.Items.Add(cleanHtmlTab);

@@ -196,7 +196,7 @@ namespace BelnoTo.WawiCutWrite
                     AddSchemaCheckRow(result);
 
                     // Zusammenfassung während der Prüfung aktualisieren
-                    int checkedCount = SchemaCheckRows.Children.Count;
+                    int checkedCount = SchemaCheckRows.Children.OfType<Grid>().Count();
                     SchemaCheckSummary.Text = $"{okCount}/{checkedCount} geprüft...";
 
                     // Kurze Pause für visuellen Effekt
@@ -720,6 +720,7 @@ namespace BelnoTo.WawiCutWrite
                 main.layoutDesignTab?.EnableButtons();
                 main.contentPlanerTab?.TryLoadCategories();
                 main.wawiAttributeExtractorTab.EnableButtons();
+                main.wawiReadinessArticleTab?.EnableButtons();
             });
         }
 
@@ -1169,6 +1170,8 @@ namespace BelnoTo.WawiCutWrite
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 SettingsUserControl_DebugModusStillActiveTime.Content = "00:00:00";
+                                // Ends debug mode as switching the toggle off does (Unchecked → StopDebugModus).
+                                SettingsUserControl_DebugModusOnOff.IsChecked = false;
                             });
                             main.debugMode = false;
                         }

@@ -289,7 +289,8 @@ Gib die verbesserten Texte als JSON zurueck:
                     main?.ShowGlobalProgressWarning("Fehler", new[] { "Verbesserung fehlgeschlagen. Bitte erneut versuchen." });
                 }
                 // === COUNT TOTAL WORDS USED IN THIS SESSION ===
-                int totalWordsThisSession = CountWords(SuggestedTitleTextBox.Text)
+                // A failed call produced nothing; the boxes still hold the previous run's text.
+                int totalWordsThisSession = string.IsNullOrWhiteSpace(apiResult) ? 0 : CountWords(SuggestedTitleTextBox.Text)
                                           + CountWords(SuggestedMetaTextBox.Text)
                                           + CountWords(SuggestedShortTextBox.Text)
                                           + CountWords(SuggestedLongTextBox.Text);

@@ -5,12 +5,8 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using DevExpress.Mvvm.Native;
-using BelnoTo.WawiCutWrite.Crawler;
 using BelnoTo.WawiCutWrite.Logging;
 using BelnoTo.WawiCreatorSuite;
-using BelnoTo.WawiCreatorSuite.Configuration;
-using BelnoTo.WawiCreatorSuite.Helper;
 using BelnoTo.WawiCreatorSuite.Manager;
 
 

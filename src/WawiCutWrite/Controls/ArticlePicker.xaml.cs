@@ -1,0 +1,107 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using BelnoTo.WawiCutWrite.Logging;
+
+namespace BelnoTo.WawiCutWrite.Controls
+{
+    /// <summary>
+    /// Output channel and language filters, article search and the article list that the article
+    /// tabs share.
+    /// </summary>
+    public partial class ArticlePicker : UserControl
+    {
+        private MainWindow main;
+
+        public event EventHandler<ProductScanResult> ArticleChosen;
+        public event EventHandler FilterChanged;
+
+        public ArticlePicker()
+        {
+            InitializeComponent();
+        }
+
+        public bool MultiSelect
+        {
+            get => ArticleTable.SelectionMode == DataGridSelectionMode.Extended;
+            set => ArticleTable.SelectionMode = value ? DataGridSelectionMode.Extended : DataGridSelectionMode.Single;
+        }
+
+        public OutputChannelItem Channel => OutputChannelFilterComboBox.SelectedItem as OutputChannelItem
+                                            ?? new OutputChannelItem { Name = "JTL-Wawi", Plattform = 1 };
+        public int KPlattform => Channel.Plattform;
+        public int KShop => Channel.Shop;
+        public int KSprache => (LanguageFilterComboBox.SelectedItem as FilterItem)?.Id ?? 1;
+        public string LanguageName => (LanguageFilterComboBox.SelectedItem as FilterItem)?.Name ?? "Deutsch";
+
+        /// <summary>The shop address for article links: the channel's, else the one in the settings.</summary>
+        public string ShopBaseUrl => !string.IsNullOrWhiteSpace(Channel.ShopBaseUrl) ? Channel.ShopBaseUrl : main?.settingsTab?.GetShopUrl() ?? "";
+
+        public List<ProductScanResult> SelectedArticles => ArticleTable.SelectedItems.OfType<ProductScanResult>().ToList();
+
+        public List<ProductScanResult> Articles => ArticleTable.ItemsSource as List<ProductScanResult> ?? new();
+
+        /// <summary>Fills the filters from the database (German and JTL-Wawi first) and lists the articles.</summary>
+        public void Load(MainWindow mainWindow)
+        {
+            main = mainWindow;
+            var conn = main?.settingsTab?.DbConnection;
+            if (conn == null) return;
+            try
+            {
+                var languages = ErpData.LoadLanguages(conn);
+                OutputChannelFilterComboBox.ItemsSource = ErpData.LoadOutputChannels(conn);
+                LanguageFilterComboBox.ItemsSource = languages;
+                OutputChannelFilterComboBox.SelectedIndex = 0;
+                LanguageFilterComboBox.SelectedIndex = Math.Max(0, languages.FindIndex(l => l.Id == 1));
+                SearchButton.IsEnabled = true;
+                Search();
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteLog($"Fehler beim Laden der Filter-Optionen: {ex.Message}", 1, "", ex, "Methode: Load", "Klasse: ArticlePicker");
+            }
+        }
+
+        public void Search()
+        {
+            var conn = main?.settingsTab?.DbConnection;
+            if (conn == null)
+            {
+                main?.ShowGlobalProgressWarning("Verbindung fehlt", "Bitte zuerst die Datenbankverbindung in den Einstellungen herstellen.");
+                return;
+            }
+            try
+            {
+                ArticleTable.ItemsSource = ErpData.SearchArticles(conn, SearchInput.Text, KSprache, KPlattform, KShop);
+            }
+            catch (Exception ex)
+            {
+                main?.ShowGlobalProgressError("Fehler bei der Artikelsuche", ex.Message);
+                Logger.WriteLog("Fehler bei der Artikelsuche: " + ex.Message, 1, "", ex, "Methode: Search", "Klasse: ArticlePicker");
+            }
+        }
+
+        private void FilterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (main == null || OutputChannelFilterComboBox.SelectedItem == null || LanguageFilterComboBox.SelectedItem == null) return;
+            FilterChanged?.Invoke(this, EventArgs.Empty);
+            Search();
+        }
+
+        private void SearchButton_Click(object sender, RoutedEventArgs e) => Search();
+
+        private void SearchInput_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter) return;
+            Search();
+            e.Handled = true;
+        }
+
+        private void ArticleTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!MultiSelect && ArticleTable.SelectedItem is ProductScanResult article)
+                ArticleChosen?.Invoke(this, article);
+        }
+    }
+}
