@@ -1232,6 +1232,7 @@ namespace BelnoTo.WawiCutWrite
             }
             isUpdatingTree = false;
             UpdateDesignArticleCount();
+            SaveWhitelist();
         }
 
         private void SelectNoneButton_Click(object sender, RoutedEventArgs e)
@@ -1248,6 +1249,7 @@ namespace BelnoTo.WawiCutWrite
             }
             isUpdatingTree = false;
             UpdateDesignArticleCount();
+            SaveWhitelist();
         }
 
         /// <summary>

@@ -4,8 +4,12 @@
 //   POST /pixian   the image background service: returns the image it received
 //   GET  /release/.../WawiRelease/getWawiReleaseList, .../WawiChange/getWawiChangeList[?releaseId=N]
 //                  the release API, serving releases.json (401 without X-Api-Key)
+//   /v1/customers, /v1/subscriptions, /v1/billing/meter_events
+//                  billing (Stripe API): answers unpaid, no customer and no subscription; only a test's
+//                  own call (AddPaidCustomer) adds one. Meter events add to that customer's usage.
 // Start: dotnet run --project stubs/StandInServer -- 5080   (then set WCS_PROXY_URL=http://127.0.0.1:5080/ai,
-// WCS_PIXIAN_URL=http://127.0.0.1:5080/pixian, WCS_RELEASE_API_URL=http://127.0.0.1:5080/release/)
+// WCS_PIXIAN_URL=http://127.0.0.1:5080/pixian, WCS_RELEASE_API_URL=http://127.0.0.1:5080/release/,
+// WCS_STRIPE_API_URL=http://127.0.0.1:5080)
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -21,13 +25,28 @@ namespace StandInServer
         /// <summary>The body of the last AI request, as received.</summary>
         public static string LastAiRequest { get; private set; } = "";
 
+        private class Customer
+        {
+            public string Email, LicenseCode, Id;
+            public int Words, Images, WordsUsed, ImagesUsed;
+        }
+
+        private static readonly List<Customer> PaidCustomers = new();
+
+        /// <summary>Test hook: a customer with an active subscription and these quotas.</summary>
+        public static void AddPaidCustomer(string email, string licenseCode, int words, int images)
+        {
+            lock (PaidCustomers)
+                PaidCustomers.Add(new Customer { Email = email, LicenseCode = licenseCode, Id = "cus_" + (PaidCustomers.Count + 1), Words = words, Images = images });
+        }
+
         public static string ReleaseApiKey = Environment.GetEnvironmentVariable("WCS_RELEASE_API_KEY") ?? "YOUR_API_KEY";
 
         public static void Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 5080;
             using var listener = Start(port);
-            Console.WriteLine($"Stand-in server on http://127.0.0.1:{port}/ (ai, pixian, release). Ctrl+C ends it.");
+            Console.WriteLine($"Stand-in server on http://127.0.0.1:{port}/ (ai, pixian, release, v1 billing). Ctrl+C ends it.");
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -56,6 +75,7 @@ namespace StandInServer
                 if (path.StartsWith("/ai")) Ai(ctx);
                 else if (path.StartsWith("/pixian")) Pixian(ctx);
                 else if (path.StartsWith("/release")) Release(ctx, path);
+                else if (path.StartsWith("/v1/")) Billing(ctx, path);
                 else Reply(ctx, 404, "text/plain", "unbekannter Pfad");
             }
             catch (Exception ex)
@@ -158,6 +178,40 @@ namespace StandInServer
                 Reply(ctx, 200, "application/json", new JsonArray(changes.Select(c => c.DeepClone()).ToArray()).ToJsonString());
             }
             else Reply(ctx, 404, "text/plain", "unbekannter Pfad");
+        }
+
+        private static void Billing(HttpListenerContext ctx, string path)
+        {
+            if (!(ctx.Request.Headers["Authorization"] ?? "").StartsWith("Bearer ")) { Reply(ctx, 401, "application/json", "{\"error\":{\"message\":\"no api key\"}}"); return; }
+            var query = ctx.Request.QueryString;
+            List<Customer> customers;
+            lock (PaidCustomers) customers = PaidCustomers.ToList();
+            JsonNode CustomerJson(Customer c) => new JsonObject { ["id"] = c.Id, ["object"] = "customer", ["email"] = c.Email, ["metadata"] = new JsonObject { ["license_code"] = c.LicenseCode } };
+            JsonNode SubscriptionJson(Customer c) => new JsonObject
+            {
+                ["id"] = "sub_" + c.Id, ["object"] = "subscription", ["status"] = "active", ["customer"] = c.Id,
+                ["metadata"] = new JsonObject { ["woerter"] = c.Words.ToString(), ["woerter_verbraucht"] = c.WordsUsed.ToString(), ["bilder"] = c.Images.ToString(), ["bilder_verbraucht"] = c.ImagesUsed.ToString() }
+            };
+            string List(IEnumerable<JsonNode> items) => new JsonObject { ["object"] = "list", ["data"] = new JsonArray(items.ToArray()), ["has_more"] = false, ["url"] = path }.ToJsonString();
+
+            if (path == "/v1/customers")
+                Reply(ctx, 200, "application/json", List(customers.Where(c => c.Email == query["email"]).Select(CustomerJson)));
+            else if (path == "/v1/subscriptions")
+                Reply(ctx, 200, "application/json", List(customers.Where(c => c.Id == query["customer"] && query["status"] is null or "active").Select(SubscriptionJson)));
+            else if (path == "/v1/billing/meter_events" && ctx.Request.HttpMethod == "POST")
+            {
+                var form = System.Web.HttpUtility.ParseQueryString(new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                var customer = customers.FirstOrDefault(c => c.Id == form["payload[stripe_customer_id]"]);
+                if (customer == null || !int.TryParse(form["payload[value]"], out var value)) { Reply(ctx, 400, "application/json", "{\"error\":{\"message\":\"unknown customer or value\"}}"); return; }
+                lock (PaidCustomers) { if (form["event_name"] == "bilder") customer.ImagesUsed += value; else customer.WordsUsed += value; }
+                Reply(ctx, 200, "application/json", new JsonObject
+                {
+                    ["object"] = "billing.meter_event", ["event_name"] = form["event_name"], ["identifier"] = Guid.NewGuid().ToString("N"),
+                    ["payload"] = new JsonObject { ["stripe_customer_id"] = customer.Id, ["value"] = value.ToString() },
+                    ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["livemode"] = false
+                }.ToJsonString());
+            }
+            else Reply(ctx, 404, "application/json", "{\"error\":{\"message\":\"unbekannter Pfad\"}}");
         }
 
         private static void Reply(HttpListenerContext ctx, int status, string contentType, string text)

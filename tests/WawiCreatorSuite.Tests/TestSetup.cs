@@ -35,6 +35,7 @@ namespace WawiCreatorSuite.Tests
             Environment.SetEnvironmentVariable("WCS_PROXY_URL", StandInUrl + "ai");
             Environment.SetEnvironmentVariable("WCS_PIXIAN_URL", StandInUrl + "pixian");
             Environment.SetEnvironmentVariable("WCS_RELEASE_API_URL", StandInUrl + "release/");
+            Environment.SetEnvironmentVariable("WCS_STRIPE_API_URL", StandInUrl.TrimEnd('/'));
         }
     }
 }
