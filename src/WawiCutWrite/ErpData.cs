@@ -194,6 +194,33 @@ GROUP BY a.kArtikel, a.cArtNr, ab.cName, ab.cKurzBeschreibung, ab.cBeschreibung,
             return candidates.OrderByDescending(c => c.Score).Take(max).ToList();
         }
 
+        /// <summary>What the shop analysis needs of every article of the channel and language.</summary>
+        public static List<ShopArticleFacts> LoadShopArticleFacts(SqlConnection conn, int kSprache, int kPlattform, int kShop)
+        {
+            using var cmd = new SqlCommand(@"
+SELECT ISNULL(ab.cTitleTag, ''), ISNULL(ab.cMetaDescription, ''), ISNULL(ab.cKurzBeschreibung, ''), ISNULL(ab.cBeschreibung, ''),
+       (SELECT COUNT(*) FROM tArtikelbildPlattform b WHERE b.kArtikel = a.kArtikel),
+       ISNULL(a.cBarcode, ''), CASE WHEN ISNULL(a.kHersteller, 0) > 0 THEN 1 ELSE 0 END,
+       ISNULL(a.fGewicht, 0), ISNULL(a.fLaenge, 0), ISNULL(a.fBreite, 0), ISNULL(a.fHoehe, 0)
+FROM tArtikel a
+JOIN tArtikelBeschreibung ab ON ab.kArtikel = a.kArtikel AND ab.kSprache = @kSprache AND ab.kPlattform = @kPlattform AND ab.kShop = @kShop
+WHERE @kShop = 0 OR EXISTS (SELECT 1 FROM tArtikelShop ash WHERE ash.kArtikel = a.kArtikel AND ash.kShop = @kShop)", conn);
+            cmd.Parameters.AddWithValue("@kSprache", kSprache);
+            cmd.Parameters.AddWithValue("@kPlattform", kPlattform);
+            cmd.Parameters.AddWithValue("@kShop", kShop);
+            cmd.CommandTimeout = 300;
+            var facts = new List<ShopArticleFacts>();
+            using var reader = cmd.ExecuteReader();
+            while (reader.Read())
+                facts.Add(new ShopArticleFacts
+                {
+                    TitleTag = reader.GetString(0), MetaDescription = reader.GetString(1), Kurzbeschreibung = reader.GetString(2),
+                    Beschreibung = reader.GetString(3), Bilder = reader.GetInt32(4), Ean = reader.GetString(5), HatHersteller = reader.GetInt32(6) == 1,
+                    Gewicht = Convert.ToDecimal(reader[7]), Laenge = Convert.ToDecimal(reader[8]), Breite = Convert.ToDecimal(reader[9]), Hoehe = Convert.ToDecimal(reader[10])
+                });
+            return facts;
+        }
+
         /// <summary>
         /// Base score of a link candidate: 40 per shared category, 20 for the same manufacturer, and
         /// 30 off for a name that looks like an article number (a poor anchor text).
