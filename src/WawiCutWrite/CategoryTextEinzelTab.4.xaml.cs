@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using Microsoft.Data.SqlClient;
 using BelnoTo.WawiCreatorSuite.Manager;
 using BelnoTo.WawiCutWrite.Behaviors;
+using BelnoTo.WawiCutWrite.Controls;
 using BelnoTo.WawiCutWrite.Logging;
 
 namespace BelnoTo.WawiCutWrite
@@ -14,8 +15,6 @@ namespace BelnoTo.WawiCutWrite
     /// </summary>
     public partial class CategoryTextEinzelTab : UserControl
     {
-        private const string LinkBlockHeadings = "passend dazu|ähnliche produkte|verwandte artikel|das könnte sie auch interessieren";
-
         /// <summary>Fills the tree with the categories of the channel and language (does nothing before the database is connected).</summary>
         private void LoadKategorien()
         {
@@ -23,23 +22,7 @@ namespace BelnoTo.WawiCutWrite
             if (conn == null || CategoryTree == null) return;
             try
             {
-                var categories = ErpData.LoadCategories(conn, currentKSprache, currentKShop);
-                CategoryTree.Items.Clear();
-                void AddChildren(int parent, ItemCollection items)
-                {
-                    foreach (var (id, c) in categories.Where(c => c.Value.Parent == parent).OrderBy(c => c.Value.Name))
-                    {
-                        var node = new TreeViewItem { Header = CreateCategoryHeader(c.Name), Tag = (id, c.Name) };
-                        items.Add(node);
-                        AddChildren(id, node.Items);
-                    }
-                }
-                foreach (var (id, c) in categories.Where(c => c.Value.Parent == 0 || !categories.ContainsKey(c.Value.Parent)).OrderBy(c => c.Value.Name))
-                {
-                    var node = new TreeViewItem { Header = CreateCategoryHeader(c.Name), Tag = (id, c.Name) };
-                    CategoryTree.Items.Add(node);
-                    AddChildren(id, node.Items);
-                }
+                CategoryTreeFiller.Fill(CategoryTree, ErpData.LoadCategories(conn, currentKSprache, currentKShop), CreateCategoryHeader);
             }
             catch (Exception ex)
             {
@@ -61,7 +44,7 @@ namespace BelnoTo.WawiCutWrite
             {
                 (currentKKategorie, currentKategorieName) = tag;
                 LoadCategoryTexts(conn);
-                allCategoryArticles = LoadCategoryArticles(conn);
+                allCategoryArticles = ErpData.LoadCategoryArticles(conn, currentKKategorie, currentKSprache);
                 linkableArticles = new(allCategoryArticles);
                 LinkableArticlesList.ItemsSource = linkableArticles;
 
@@ -116,29 +99,6 @@ ORDER BY CASE WHEN kPlattform = @kPlattform AND kShop = @kShop THEN 0 ELSE 1 END
                     (reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetInt32(3), reader.GetInt32(4));
             else
                 (dbBeschreibung, dbTitleTag, dbMetaDescription, dbKPlattform, dbKShop) = ("", "", "", currentKPlattform, currentKShop);
-        }
-
-        private List<LinkableArticle> LoadCategoryArticles(SqlConnection conn)
-        {
-            using var cmd = new SqlCommand(@"
-SELECT a.kArtikel, a.cArtNr, COALESCE(ab.cName, a.cArtNr), ISNULL(ab.cKurzBeschreibung, ''), ISNULL(h.cName, '')
-FROM tKategorieArtikel ka
-JOIN tArtikel a ON a.kArtikel = ka.kArtikel
-LEFT JOIN tArtikelBeschreibung ab ON ab.kArtikel = a.kArtikel AND ab.kSprache = @kSprache AND ab.kPlattform = 1 AND ab.kShop = 0
-LEFT JOIN tHersteller h ON h.kHersteller = a.kHersteller
-WHERE ka.kKategorie = @kKategorie
-ORDER BY COALESCE(ab.cName, a.cArtNr)", conn);
-            cmd.Parameters.AddWithValue("@kKategorie", currentKKategorie);
-            cmd.Parameters.AddWithValue("@kSprache", currentKSprache);
-            var articles = new List<LinkableArticle>();
-            using var reader = cmd.ExecuteReader();
-            while (reader.Read())
-                articles.Add(new LinkableArticle
-                {
-                    KArtikel = reader.GetInt32(0), Artikelnummer = reader.GetString(1), Name = reader.GetString(2),
-                    Kurzbeschreibung = ProductTextEinzelTab.StripHtml(reader.GetString(3)), Hersteller = reader.GetString(4)
-                });
-            return articles;
         }
 
         private void ShowNoSelectionPanel()
@@ -230,10 +190,7 @@ ORDER BY COALESCE(ab.cName, a.cArtNr)", conn);
             SaveToDbButton.IsEnabled = loaded;
         }
 
-        public static List<ExistingLinkInfo> ExtractLinksFromHtml(string html) =>
-            Regex.Matches(html ?? "", @"<a\s[^>]*href=""([^""]*)""[^>]*>(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline)
-                .Select(m => new ExistingLinkInfo { Url = m.Groups[1].Value, AnchorText = Regex.Replace(m.Groups[2].Value, "<[^>]+>", "").Trim() })
-                .ToList();
+        private static List<ExistingLinkInfo> ExtractLinksFromHtml(string html) => ContentTools.ExtractLinks(html);
 
         private void UpdateLinkStatusDisplay()
         {
@@ -248,10 +205,7 @@ ORDER BY COALESCE(ab.cName, a.cArtNr)", conn);
             UnsavedChangesHint.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        /// <summary>Removes a block of links under a heading such as "Passend dazu" (heading and list).</summary>
-        public static string RemoveLinkBlockFromHtml(string html) =>
-            Regex.Replace(html ?? "", $@"\s*<h[2-4][^>]*>[^<]*(?:{LinkBlockHeadings})[^<]*</h[2-4]>\s*<(ul|ol)[^>]*>.*?</\1>", "",
-                RegexOptions.IgnoreCase | RegexOptions.Singleline).Trim();
+        private static string RemoveLinkBlockFromHtml(string html) => ContentTools.RemoveLinkBlock(html);
 
         private string GetCatShopBaseUrl() => !string.IsNullOrWhiteSpace(currentShopBaseUrl) ? currentShopBaseUrl : main?.settingsTab?.GetShopUrl() ?? "";
 

@@ -1467,6 +1467,8 @@ namespace BelnoTo.WawiCutWrite
                 // JPEG-Qualität laden
                 if (doc.TryGetProperty("jpegQuality", out var jq))
                     _jpegQuality = Math.Max(10, Math.Min(100, jq.GetInt32()));
+                if (doc.TryGetProperty("convertWebP", out var convertWebP))
+                    ConvertWebPCheckBox.IsChecked = convertWebP.GetBoolean();
             }
             catch (Exception ex)
             {

@@ -194,6 +194,30 @@ GROUP BY a.kArtikel, a.cArtNr, ab.cName, ab.cKurzBeschreibung, ab.cBeschreibung,
             return candidates.OrderByDescending(c => c.Score).Take(max).ToList();
         }
 
+        /// <summary>The articles of a category with short description (plain text) and manufacturer.</summary>
+        public static List<LinkableArticle> LoadCategoryArticles(SqlConnection conn, int kKategorie, int kSprache)
+        {
+            using var cmd = new SqlCommand(@"
+SELECT a.kArtikel, a.cArtNr, COALESCE(ab.cName, a.cArtNr), ISNULL(ab.cKurzBeschreibung, ''), ISNULL(h.cName, '')
+FROM tKategorieArtikel ka
+JOIN tArtikel a ON a.kArtikel = ka.kArtikel
+LEFT JOIN tArtikelBeschreibung ab ON ab.kArtikel = a.kArtikel AND ab.kSprache = @kSprache AND ab.kPlattform = 1 AND ab.kShop = 0
+LEFT JOIN tHersteller h ON h.kHersteller = a.kHersteller
+WHERE ka.kKategorie = @kKategorie
+ORDER BY COALESCE(ab.cName, a.cArtNr)", conn);
+            cmd.Parameters.AddWithValue("@kKategorie", kKategorie);
+            cmd.Parameters.AddWithValue("@kSprache", kSprache);
+            var articles = new List<LinkableArticle>();
+            using var reader = cmd.ExecuteReader();
+            while (reader.Read())
+                articles.Add(new LinkableArticle
+                {
+                    KArtikel = reader.GetInt32(0), Artikelnummer = reader.GetString(1), Name = reader.GetString(2),
+                    Kurzbeschreibung = Regex.Replace(System.Net.WebUtility.HtmlDecode(Regex.Replace(reader.GetString(3), "<[^>]+>", " ")), @"\s+", " ").Trim(), Hersteller = reader.GetString(4)
+                });
+            return articles;
+        }
+
         /// <summary>What the shop analysis needs of every article of the channel and language.</summary>
         public static List<ShopArticleFacts> LoadShopArticleFacts(SqlConnection conn, int kSprache, int kPlattform, int kShop)
         {

@@ -130,13 +130,29 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                 .Where(t => !string.IsNullOrWhiteSpace(t) && t.Trim().Length > 2)
                 .Select(t => t.Trim()).Distinct(StringComparer.OrdinalIgnoreCase);
             foreach (var term in terms)
-            {
-                // First occurrence inside a paragraph or list item, not inside a tag, heading or existing strong.
-                var pattern = $@"(<(?:p|li)\b[^>]*>(?:(?!</(?:p|li)>|<strong).)*?)(?<![\w>/=""'-])({Regex.Escape(term)})(?![\w])";
-                var regex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-                html = regex.Replace(html, m => $"{m.Groups[1].Value}<strong>{m.Groups[2].Value}</strong>", 1);
-            }
+                html = MarkFirst(html, term);
             return html;
+        }
+
+        /// <summary>Wraps the first occurrence of the term in running text (not in a heading, link or strong).</summary>
+        private static string MarkFirst(string html, string term)
+        {
+            var parts = Regex.Split(html, "(<[^>]+>)");
+            int skip = 0;
+            for (int i = 0; i < parts.Length; i++)
+            {
+                if (parts[i].StartsWith("<"))
+                {
+                    if (Regex.IsMatch(parts[i], @"^<(strong|b|h\d|a)\b", RegexOptions.IgnoreCase)) skip++;
+                    else if (Regex.IsMatch(parts[i], @"^</(strong|b|h\d|a)\b", RegexOptions.IgnoreCase)) skip--;
+                    continue;
+                }
+                var match = skip > 0 ? Match.Empty : Regex.Match(parts[i], $@"(?<!\w){Regex.Escape(term)}(?!\w)", RegexOptions.IgnoreCase);
+                if (!match.Success) continue;
+                parts[i] = parts[i].Substring(0, match.Index) + "<strong>" + match.Value + "</strong>" + parts[i].Substring(match.Index + match.Length);
+                break;
+            }
+            return string.Concat(parts);
         }
     }
 }

@@ -28,6 +28,7 @@ namespace BelnoTo.WawiCutWrite.Controls
         private const double SweepDeg = 180;   // semicircle
 
         private int _score;
+        private bool _ticksDrawn;
 
         public ScoreGaugeControl()
         {
@@ -39,7 +40,9 @@ namespace BelnoTo.WawiCutWrite.Controls
         {
             DrawColorArcs();
             DrawRings();
-            DrawTickMarks();
+            // Loaded comes again each time the tab is shown; the ticks are added to the canvas only once.
+            if (!_ticksDrawn) DrawTickMarks();
+            _ticksDrawn = true;
             UpdateNeedle(_score, false);
             UpdateScoreBadge(_score);
         }
