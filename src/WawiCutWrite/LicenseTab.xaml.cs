@@ -43,8 +43,9 @@ namespace BelnoTo.WawiCutWrite
             EmailInput.Text = email;
             LicenseCodeInput.Text = code;
             ShowQuotas();
+            // Checked at start (the result arrives after MainWindow has created all tabs).
             if (!string.IsNullOrWhiteSpace(email))
-                Loaded += async (s, e) => await CheckSubscriptionAsync();
+                _ = CheckSubscriptionAsync();
         }
 
         private (string email, string code) LoadLicense()
