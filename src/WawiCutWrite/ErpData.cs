@@ -162,15 +162,16 @@ WHERE (@kShop = 0 AND ks_wawi.kKategorie IS NOT NULL) OR EXISTS (SELECT 1 FROM t
         {
             using var cmd = new SqlCommand(@"
 SELECT a.kArtikel, a.cArtNr, ab.cName, ISNULL(ab.cKurzBeschreibung, ''), ISNULL(ab.cBeschreibung, ''), ISNULL(h.cName, ''),
-       COUNT(*) AS nGemeinsam, CASE WHEN a.kHersteller = self.kHersteller THEN 1 ELSE 0 END AS nGleicherHersteller
-FROM tKategorieArtikel mine
-JOIN tKategorieArtikel other ON other.kKategorie = mine.kKategorie AND other.kArtikel <> mine.kArtikel
-JOIN tArtikel a ON a.kArtikel = other.kArtikel
-JOIN tArtikel self ON self.kArtikel = mine.kArtikel
+       x.nGemeinsam, CASE WHEN a.kHersteller = self.kHersteller THEN 1 ELSE 0 END
+FROM (SELECT other.kArtikel, COUNT(*) AS nGemeinsam
+      FROM tKategorieArtikel mine
+      JOIN tKategorieArtikel other ON other.kKategorie = mine.kKategorie AND other.kArtikel <> mine.kArtikel
+      WHERE mine.kArtikel = @kArtikel
+      GROUP BY other.kArtikel) x
+JOIN tArtikel a ON a.kArtikel = x.kArtikel
+JOIN tArtikel self ON self.kArtikel = @kArtikel
 JOIN tArtikelBeschreibung ab ON ab.kArtikel = a.kArtikel AND ab.kSprache = @kSprache AND ab.kPlattform = @kPlattform AND ab.kShop = @kShop
-LEFT JOIN tHersteller h ON h.kHersteller = a.kHersteller
-WHERE mine.kArtikel = @kArtikel
-GROUP BY a.kArtikel, a.cArtNr, ab.cName, ab.cKurzBeschreibung, ab.cBeschreibung, h.cName, a.kHersteller, self.kHersteller", conn);
+LEFT JOIN tHersteller h ON h.kHersteller = a.kHersteller", conn);
             cmd.Parameters.AddWithValue("@kArtikel", kArtikel);
             cmd.Parameters.AddWithValue("@kSprache", kSprache);
             cmd.Parameters.AddWithValue("@kPlattform", kPlattform);
