@@ -1356,12 +1356,12 @@ namespace BelnoTo.WawiCutWrite
                 result = Regex.Replace(result, @"\s*style\s*=\s*[^\s>]+", "", RegexOptions.IgnoreCase);
             }
             
-            // 22. class, id, style entfernen
+            // 22. class, id, style entfernen (nur als Attribut innerhalb eines Tags)
             if (options.RemoveAttributes)
             {
-                result = Regex.Replace(result, @"\s*(class|id|style)\s*=\s*""[^""]*""", "", RegexOptions.IgnoreCase);
-                result = Regex.Replace(result, @"\s*(class|id|style)\s*=\s*'[^']*'", "", RegexOptions.IgnoreCase);
-                result = Regex.Replace(result, @"\s*(class|id|style)\s*=\s*[^\s>]+", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"(?<=<[^<>]*)\s+(class|id|style)\s*=\s*""[^""]*""", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"(?<=<[^<>]*)\s+(class|id|style)\s*=\s*'[^']*'", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"(?<=<[^<>]*)\s+(class|id|style)\s*=\s*[^\s>]+", "", RegexOptions.IgnoreCase);
             }
             
             // 23. Ungültige Attribute entfernen
@@ -1420,7 +1420,7 @@ namespace BelnoTo.WawiCutWrite
                 // levels keeps its outer empty tags.
                 for (int i = 0; i < 5; i++)
                 {
-                    result = Regex.Replace(result, @"<(b|strong|i|em|u|sup|sub|font)[^>]*>\s*</\1>", "", RegexOptions.IgnoreCase);
+                    result = Regex.Replace(result, @"<(b|strong|i|em|u|sup|sub|font)(?:\s[^>]*)?>\s*</\1>", "", RegexOptions.IgnoreCase);
                     result = Regex.Replace(result, @"<(p|li|td|th|h[1-6])[^>]*>\s*</\1>", "", RegexOptions.IgnoreCase);
                 }
             }
