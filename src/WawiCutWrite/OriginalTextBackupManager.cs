@@ -1,4 +1,4 @@
-﻿using BelnoTo.WawiCutWrite.Logging;
+using BelnoTo.WawiCutWrite.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
