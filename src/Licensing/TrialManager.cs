@@ -68,12 +68,19 @@ namespace BelnoTo.Licensing
             }
         }
 
+        private static bool tablesCreated;
+
+        /// <summary>Opens the trial database; folder and tables are made on the first open only.</summary>
         private static SQLiteConnection Open()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(DbPath));
+            if (!tablesCreated) Directory.CreateDirectory(Path.GetDirectoryName(DbPath));
             var db = new SQLiteConnection(DbPath);
-            db.CreateTable<Trial>();
-            db.CreateTable<TrialDaily>();
+            if (!tablesCreated)
+            {
+                db.CreateTable<Trial>();
+                db.CreateTable<TrialDaily>();
+                tablesCreated = true;
+            }
             return db;
         }
     }

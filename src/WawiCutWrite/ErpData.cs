@@ -132,9 +132,8 @@ WHERE (@kShop = 0 AND ks_wawi.kKategorie IS NOT NULL) OR EXISTS (SELECT 1 FROM t
         }
 
         /// <summary>The category paths of an article, each from the top category down ("Leuchten > Tischleuchten").</summary>
-        public static List<string> GetCategoryPaths(SqlConnection conn, int kArtikel, int kSprache, int kShop)
+        public static List<string> GetCategoryPaths(SqlConnection conn, int kArtikel, Dictionary<int, (int Parent, string Name)> categories)
         {
-            var categories = LoadCategories(conn, kSprache, kShop);
             var ids = new List<int>();
             using (var cmd = new SqlCommand("SELECT kKategorie FROM tKategorieArtikel WHERE kArtikel = @kArtikel", conn))
             {

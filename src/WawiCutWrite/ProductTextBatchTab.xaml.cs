@@ -66,6 +66,7 @@ namespace BelnoTo.WawiCutWrite
             int done = 0, words = 0;
             try
             {
+                var categories = ErpData.LoadCategories(conn, kSprache, kShop);
                 for (int i = 0; i < articles.Count && !cancel.IsCancellationRequested; i++)
                 {
                     while (paused && !cancel.IsCancellationRequested) await Task.Delay(200);
@@ -83,7 +84,7 @@ namespace BelnoTo.WawiCutWrite
                     };
                     results.Add(item);
                     var variables = settings.ToProductVariables(item.ArtikelName, ErpData.GetHersteller(conn, article.KArtikel),
-                        ErpData.GetCategoryPaths(conn, article.KArtikel, kSprache, kShop).SelectMany(p => p.Split(" > ")).Distinct().ToList(),
+                        ErpData.GetCategoryPaths(conn, article.KArtikel, categories).SelectMany(p => p.Split(" > ")).Distinct().ToList(),
                         ProductTextEinzelTab.StripHtml(texts.Kurzbeschreibung), ProductTextEinzelTab.StripHtml(texts.Beschreibung));
                     var candidates = withLinks ? ErpData.FindLinkCandidates(conn, article.KArtikel, kSprache, kPlattform, kShop, shopUrl, 10) : null;
 

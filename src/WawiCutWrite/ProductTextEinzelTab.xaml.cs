@@ -92,8 +92,11 @@ namespace BelnoTo.WawiCutWrite
         }
 
         /// <summary>The article's category paths, joined by "; ".</summary>
-        private string GetKategorienStrukturiert(int kArtikel, int kSprache, int kPlattform) =>
-            string.Join("; ", ErpData.GetCategoryPaths(main.settingsTab.DbConnection, kArtikel, kSprache, kPlattform == 1 ? 0 : currentKShop));
+        private string GetKategorienStrukturiert(int kArtikel, int kSprache, int kPlattform)
+        {
+            var conn = main.settingsTab.DbConnection;
+            return string.Join("; ", ErpData.GetCategoryPaths(conn, kArtikel, ErpData.LoadCategories(conn, kSprache, kPlattform == 1 ? 0 : currentKShop)));
+        }
 
         private string GetHersteller(int kArtikel) => ErpData.GetHersteller(main.settingsTab.DbConnection, kArtikel);
 

@@ -33,12 +33,7 @@ namespace BelnoTo.WawiCutWrite
             {
                 try
                 {
-                    var conn = main.settingsTab.DbConnection;
-                    var languages = ErpData.LoadLanguages(conn);
-                    OutputChannelFilterComboBox.ItemsSource = ErpData.LoadOutputChannels(conn);
-                    LanguageFilterComboBox.ItemsSource = languages;
-                    OutputChannelFilterComboBox.SelectedIndex = 0;
-                    LanguageFilterComboBox.SelectedIndex = Math.Max(0, languages.FindIndex(l => l.Id == 1));
+                    Controls.ArticlePicker.FillFilters(OutputChannelFilterComboBox, LanguageFilterComboBox, main.settingsTab.DbConnection);
                     StartAnalyseButton.IsEnabled = true;
                 }
                 catch (Exception ex)

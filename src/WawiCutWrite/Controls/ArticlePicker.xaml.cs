@@ -12,6 +12,7 @@ namespace BelnoTo.WawiCutWrite.Controls
     public partial class ArticlePicker : UserControl
     {
         private MainWindow main;
+        private bool fillingFilters;
 
         public event EventHandler<ProductScanResult> ArticleChosen;
         public event EventHandler FilterChanged;
@@ -49,18 +50,28 @@ namespace BelnoTo.WawiCutWrite.Controls
             if (conn == null) return;
             try
             {
-                var languages = ErpData.LoadLanguages(conn);
-                OutputChannelFilterComboBox.ItemsSource = ErpData.LoadOutputChannels(conn);
-                LanguageFilterComboBox.ItemsSource = languages;
-                OutputChannelFilterComboBox.SelectedIndex = 0;
-                LanguageFilterComboBox.SelectedIndex = Math.Max(0, languages.FindIndex(l => l.Id == 1));
+                // Selecting the defaults raises FilterChanged; the one search runs below.
+                fillingFilters = true;
+                FillFilters(OutputChannelFilterComboBox, LanguageFilterComboBox, conn);
+                fillingFilters = false;
                 SearchButton.IsEnabled = true;
                 Search();
             }
             catch (Exception ex)
             {
+                fillingFilters = false;
                 Logger.WriteLog($"Fehler beim Laden der Filter-Optionen: {ex.Message}", 1, "", ex, "Methode: Load", "Klasse: ArticlePicker");
             }
+        }
+
+        /// <summary>Fills an output-channel and a language ComboBox from the database, JTL-Wawi and German selected.</summary>
+        public static void FillFilters(ComboBox channels, ComboBox languages, Microsoft.Data.SqlClient.SqlConnection conn)
+        {
+            var languageItems = ErpData.LoadLanguages(conn);
+            channels.ItemsSource = ErpData.LoadOutputChannels(conn);
+            languages.ItemsSource = languageItems;
+            channels.SelectedIndex = 0;
+            languages.SelectedIndex = Math.Max(0, languageItems.FindIndex(l => l.Id == 1));
         }
 
         public void Search()
@@ -84,7 +95,7 @@ namespace BelnoTo.WawiCutWrite.Controls
 
         private void FilterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (main == null || OutputChannelFilterComboBox.SelectedItem == null || LanguageFilterComboBox.SelectedItem == null) return;
+            if (main == null || fillingFilters || OutputChannelFilterComboBox.SelectedItem == null || LanguageFilterComboBox.SelectedItem == null) return;
             FilterChanged?.Invoke(this, EventArgs.Empty);
             Search();
         }
