@@ -967,15 +967,15 @@ namespace BelnoTo.WawiCutWrite
             // RemoveInlineStyles
             if (options.RemoveInlineStyles)
             {
-                Mark(@"\s*style\s*=\s*""[^""]*""");
-                Mark(@"\s*style\s*=\s*'[^']*'");
+                Mark(@"\s+style\s*=(?<=<[^<>]*)\s*""[^""]*""");
+                Mark(@"\s+style\s*=(?<=<[^<>]*)\s*'[^']*'");
             }
 
             // RemoveAttributes: class, id, style
             if (options.RemoveAttributes)
             {
-                Mark(@"\s*(class|id|style)\s*=\s*""[^""]*""");
-                Mark(@"\s*(class|id|style)\s*=\s*'[^']*'");
+                Mark(@"\s+(class|id|style)\s*=(?<=<[^<>]*)\s*""[^""]*""");
+                Mark(@"\s+(class|id|style)\s*=(?<=<[^<>]*)\s*'[^']*'");
             }
 
             // RemoveInvalidAttributes
@@ -1346,22 +1346,22 @@ namespace BelnoTo.WawiCutWrite
                 result = ConvertWordListsToHtml(result);
             }
             
-            // 21. Inline Styles entfernen
+            // 21. Inline Styles entfernen (nur als Attribut innerhalb eines Tags)
             if (options.RemoveInlineStyles)
             {
-                result = Regex.Replace(result, @"\s*style\s*=\s*""[^""]*""", "", RegexOptions.IgnoreCase);
-                result = Regex.Replace(result, @"\s*style\s*=\s*'[^']*'", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"\s+style\s*=(?<=<[^<>]*)\s*""[^""]*""", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"\s+style\s*=(?<=<[^<>]*)\s*'[^']*'", "", RegexOptions.IgnoreCase);
                 // The unquoted form is handled last so that a quoted value is never cut at its
                 // first space.
-                result = Regex.Replace(result, @"\s*style\s*=\s*[^\s>]+", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"\s+style\s*=(?<=<[^<>]*)\s*[^\s>]+", "", RegexOptions.IgnoreCase);
             }
             
             // 22. class, id, style entfernen (nur als Attribut innerhalb eines Tags)
             if (options.RemoveAttributes)
             {
-                result = Regex.Replace(result, @"(?<=<[^<>]*)\s+(class|id|style)\s*=\s*""[^""]*""", "", RegexOptions.IgnoreCase);
-                result = Regex.Replace(result, @"(?<=<[^<>]*)\s+(class|id|style)\s*=\s*'[^']*'", "", RegexOptions.IgnoreCase);
-                result = Regex.Replace(result, @"(?<=<[^<>]*)\s+(class|id|style)\s*=\s*[^\s>]+", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"\s+(class|id|style)\s*=(?<=<[^<>]*)\s*""[^""]*""", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"\s+(class|id|style)\s*=(?<=<[^<>]*)\s*'[^']*'", "", RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"\s+(class|id|style)\s*=(?<=<[^<>]*)\s*[^\s>]+", "", RegexOptions.IgnoreCase);
             }
             
             // 23. Ungültige Attribute entfernen
@@ -1421,7 +1421,7 @@ namespace BelnoTo.WawiCutWrite
                 for (int i = 0; i < 5; i++)
                 {
                     result = Regex.Replace(result, @"<(b|strong|i|em|u|sup|sub|font)(?:\s[^>]*)?>\s*</\1>", "", RegexOptions.IgnoreCase);
-                    result = Regex.Replace(result, @"<(p|li|td|th|h[1-6])[^>]*>\s*</\1>", "", RegexOptions.IgnoreCase);
+                    result = Regex.Replace(result, @"<(p|li|td|th|h[1-6])(?:\s[^>]*)?>\s*</\1>", "", RegexOptions.IgnoreCase);
                 }
             }
 
