@@ -46,7 +46,7 @@ namespace BelnoTo.WawiCutWrite
         public static readonly Dictionary<string, TableRequirement> RequiredSchema = new()
         {
             ["tArtikel"] = Table(AccessMode.ReadOnly, "Produkttexte, HTML-Bereinigung, Layout & Design, Shop-Analyse",
-                "kArtikel, cArtNr", "kVaterArtikel, kHersteller, cBarcode, fGewicht, fLaenge, fBreite, fHoehe"),
+                "kArtikel, cArtNr, cAktiv", "kVaterArtikel, kHersteller, cBarcode, fGewicht, fLaenge, fBreite, fHoehe"),
             ["tArtikelbildPlattform"] = Table(AccessMode.ReadOnly, "Shop-Analyse", "kArtikel"),
             ["tArtikelBeschreibung"] = Table(AccessMode.ReadWrite, "Produkttexte, Produkttexte – Batch, HTML-Bereinigung, Layout & Design",
                 "kArtikel, kSprache, kPlattform, kShop, cName, cBeschreibung, cKurzBeschreibung", "cTitleTag, cMetaDescription"),

@@ -45,9 +45,11 @@ namespace BelnoTo.WawiCutWrite
 
         /// <summary>
         /// Articles whose number or name contains the search text (all when empty), at most <paramref name="top"/>,
-        /// for the channel: a shop lists the articles assigned to it, JTL-Wawi those with a description.
+        /// for the channel: a shop lists the articles assigned to it, JTL-Wawi those with a description;
+        /// <paramref name="allChannels"/> lists every article, <paramref name="onlyActive"/> only active ones.
         /// </summary>
-        public static List<ProductScanResult> SearchArticles(SqlConnection conn, string search, int kSprache, int kPlattform, int kShop, int top = 200)
+        public static List<ProductScanResult> SearchArticles(SqlConnection conn, string search, int kSprache, int kPlattform, int kShop,
+            bool allChannels, bool onlyActive, int top = 200)
         {
             string sql = @"
 SELECT TOP (@top) a.kArtikel, a.cArtNr, COALESCE(ab.cName, ab_wawi.cName, a.cArtNr), ISNULL(ab.cKurzBeschreibung, ''), ISNULL(h.cName, '')
@@ -56,7 +58,8 @@ LEFT JOIN tArtikelBeschreibung ab ON ab.kArtikel = a.kArtikel AND ab.kSprache = 
 LEFT JOIN tArtikelBeschreibung ab_wawi ON ab_wawi.kArtikel = a.kArtikel AND ab_wawi.kSprache = @kSprache AND ab_wawi.kPlattform = 1 AND ab_wawi.kShop = 0
 LEFT JOIN tHersteller h ON h.kHersteller = a.kHersteller
 WHERE (a.cArtNr LIKE @search OR COALESCE(ab.cName, ab_wawi.cName, '') LIKE @search)
-  AND (@kShop = 0 AND ab.kArtikel IS NOT NULL OR EXISTS (SELECT 1 FROM tArtikelShop ash WHERE ash.kArtikel = a.kArtikel AND ash.kShop = @kShop))
+  AND (@allChannels = 1 OR @kShop = 0 AND ab.kArtikel IS NOT NULL OR EXISTS (SELECT 1 FROM tArtikelShop ash WHERE ash.kArtikel = a.kArtikel AND ash.kShop = @kShop))
+  AND (@onlyActive = 0 OR a.cAktiv = 'Y')
 ORDER BY a.cArtNr";
             var result = new List<ProductScanResult>();
             using var cmd = new SqlCommand(sql, conn);
@@ -65,6 +68,8 @@ ORDER BY a.cArtNr";
             cmd.Parameters.AddWithValue("@kSprache", kSprache);
             cmd.Parameters.AddWithValue("@kPlattform", kPlattform);
             cmd.Parameters.AddWithValue("@kShop", kShop);
+            cmd.Parameters.AddWithValue("@allChannels", allChannels);
+            cmd.Parameters.AddWithValue("@onlyActive", onlyActive);
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
                 result.Add(new ProductScanResult

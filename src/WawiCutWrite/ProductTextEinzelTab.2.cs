@@ -98,7 +98,7 @@ namespace BelnoTo.WawiCutWrite
                         if (!string.IsNullOrEmpty(repaired)) result = repaired;
                     }
                     GeneratedLongTextBox.Text = result;
-                    LinkingService.IncrementLinkUsageBatch(candidates.Where(c => result.Contains(c.ShopUrl)).Select(c => c.KArtikel).ToList(), currentKSprache, currentKPlattform, currentKShop);
+                    LinkingService.IncrementLinkUsageBatch(candidates.Where(c => result.Contains("href=\"" + c.ShopUrl + "\"")).Select(c => c.KArtikel).ToList(), currentKSprache, currentKPlattform, currentKShop);
                     // Charged words are one third of the candidates' short plus long description
                     // words, e.g. 120 + 480 words gives 200. This is charged even when repair
                     // fails and the unrepaired result is kept.

@@ -255,6 +255,7 @@ namespace BelnoTo.WawiCutWrite
             finally
             {
                 _isBusy = false;
+                UpdateFaqStatus();
                 AutoWorkflowButton.IsEnabled = true;
                 AutoWorkflowButtonText.Text = "✨ KI-Text automatisch erstellen";
                 main?.SetGlobalProgressDone();

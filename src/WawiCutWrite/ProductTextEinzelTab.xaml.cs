@@ -56,6 +56,7 @@ namespace BelnoTo.WawiCutWrite
                 var texts = ErpData.LoadArticleTexts(main.settingsTab.DbConnection, currentKArtikel, currentKSprache, currentKPlattform, currentKShop);
                 dbShort = texts.Kurzbeschreibung;
                 dbLong = texts.Beschreibung;
+                _genArtName = _genKurzBeschr = _genBeschr = _genKategorien = _genHersteller = "";
                 CurrentNameTextBox.Text = string.IsNullOrEmpty(texts.Name) ? article.Name : texts.Name;
                 CurrentTitleTextBox.Text = texts.TitleTag;
                 CurrentMetaTextBox.Text = texts.MetaDescription;

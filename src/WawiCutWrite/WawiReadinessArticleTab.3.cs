@@ -104,7 +104,7 @@ namespace BelnoTo.WawiCutWrite
                 lastAiContentFindingsJson = raw;
                 lastAiContentGesamtScore = result.GesamtScore();
                 ShowAnalysis(result, lastAiContentGesamtScore);
-                SeoAnalysisManager.UpdateAiContent(currentArtikelnummer, result.SystemScore(), lastAiContentGesamtScore, raw, true,
+                SeoAnalysisManager.UpdateAiContent(currentArtikelnummer, result.SystemScore(), lastAiContentGesamtScore, raw, false,
                     result.Alle().Select(k => new SeoAnalysisCriterion
                     {
                         Text = $"{k.Label}: {k.Kriterium?.kommentar}",

@@ -253,7 +253,7 @@ Gib die verbesserten Texte als JSON zurueck:
                             // the rewrite.
                             OriginalTextBackupManager.SaveAnalysisToVersion(
                                 currentArtikelnummer, currentKSprache, currentKPlattform, currentKShop,
-                                StripHtml(dbShort), dbLong,
+                                dbShort, dbLong,
                                 dbTitle, dbMeta,
                                 lastAiContentFindingsJson, lastAiContentGesamtScore);
                         }

@@ -84,7 +84,8 @@ namespace BelnoTo.WawiCutWrite.Controls
             }
             try
             {
-                ArticleTable.ItemsSource = ErpData.SearchArticles(conn, SearchInput.Text, KSprache, KPlattform, KShop);
+                ArticleTable.ItemsSource = ErpData.SearchArticles(conn, SearchInput.Text, KSprache, KPlattform, KShop,
+                    main.settingsTab.ShowAllChannels, main.settingsTab.ShowOnlyActiveArticles);
             }
             catch (Exception ex)
             {
