@@ -51,6 +51,8 @@ namespace BelnoTo.WawiCutWrite
             }
             catch (OperationCanceledException)
             {
+                // The texts generated before the cancel stay in the item, so their words are charged.
+                item.WordCount = item.WordsLongDesc + item.WordsShortDesc + item.WordsTitleTag + item.WordsMetaDesc + item.CandidateInputCharged;
                 item.Status = "cancelled";
             }
             catch (Exception ex)

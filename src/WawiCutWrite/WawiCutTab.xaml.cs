@@ -81,7 +81,7 @@ namespace BelnoTo.WawiCutWrite
                 }
                 var image = ImageOutput.Compose(crop.CroppedImage, crop.OutputBackgroundColor, main.settingsTab);
                 var target = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + "_freigestellt");
-                var saved = ImageOutput.Save(image, target, crop.OutputFormat, crop.OutputJpegQuality);
+                var saved = ImageOutput.Save(image, target, crop.OutputFormat, crop.OutputJpegQuality, crop.OutputConvertWebPToPng);
                 ResultList.Items.Add($"✅ {saved}");
                 main.ShowToastSuccess("Gespeichert: " + Path.GetFileName(saved));
             }

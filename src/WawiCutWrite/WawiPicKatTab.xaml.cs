@@ -65,7 +65,7 @@ namespace BelnoTo.WawiCutWrite
                 crop.ShowDialog();
                 if (!crop.CropDialogResult) return;
                 var saved = ImageOutput.Save(crop.CroppedImage, Path.Combine(TargetFolderTextBox.Text, ContentTools.SafeFileName(category.Item2)),
-                    crop.OutputFormat, crop.OutputJpegQuality);
+                    crop.OutputFormat, crop.OutputJpegQuality, crop.OutputConvertWebPToPng);
                 ResultList.Items.Add($"✅ {category.Item2}: {saved}");
                 main.ShowToastSuccess("Kategoriebild gespeichert");
             }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using SkiaSharp;
 
 namespace BelnoTo.WawiCutWrite.Helpers
 {
@@ -50,17 +51,26 @@ namespace BelnoTo.WawiCutWrite.Helpers
         }
 
         /// <summary>
-        /// Saves as PNG or JPEG; WPF has no WebP encoder, so WebP is written as PNG. Returns the path
-        /// written, "{name}.{png|jpg}".
+        /// Saves as PNG, JPEG or WebP (as PNG when <paramref name="convertWebPToPng"/>); WPF has no WebP
+        /// encoder, so SkiaSharp writes WebP from the PNG. Returns the path written, "{name}.{png|jpg|webp}".
         /// </summary>
-        public static string Save(BitmapSource image, string pathWithoutExtension, string format, int jpegQuality)
+        public static string Save(BitmapSource image, string pathWithoutExtension, string format, int jpegQuality, bool convertWebPToPng)
         {
-            bool jpeg = format == "jpeg";
+            bool jpeg = format == "jpeg", webp = format == "webp" && !convertWebPToPng;
             BitmapEncoder encoder = jpeg ? new JpegBitmapEncoder { QualityLevel = jpegQuality } : new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(jpeg ? Compose(image, Colors.White, null) : image));
-            var path = pathWithoutExtension + (jpeg ? ".jpg" : ".png");
+            var path = pathWithoutExtension + (jpeg ? ".jpg" : webp ? ".webp" : ".png");
             using var stream = File.Create(path);
-            encoder.Save(stream);
+            if (webp)
+            {
+                using var png = new MemoryStream();
+                encoder.Save(png);
+                png.Position = 0;
+                using var bitmap = SKBitmap.Decode(png);
+                using var data = bitmap.PeekPixels().Encode(new SKWebpEncoderOptions(SKWebpEncoderCompression.Lossless, 100));
+                data.SaveTo(stream);
+            }
+            else encoder.Save(stream);
             return path;
         }
     }
