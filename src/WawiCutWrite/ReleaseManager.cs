@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -65,6 +66,30 @@ namespace BelnoTo.WawiCutWrite
                 var json = await response.Content.ReadAsStringAsync();
                 var changes = JsonSerializer.Deserialize<List<CyvinixChange>>(json);
                 return changes;
+            }
+        }
+
+        // Lädt die Setup-Datei eines Releases nach targetPath und meldet den Fortschritt in Prozent
+        public static async Task DownloadSetup(int releaseId, string targetPath, IProgress<double> progress = null)
+        {
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Add("X-Api-Key", ApiKey);
+                var url = $"{BaseUrl}/WawiRelease/getWawiReleaseSetup?releaseId={releaseId}";
+                using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+                response.EnsureSuccessStatusCode();
+                var total = response.Content.Headers.ContentLength ?? 0;
+                using var source = await response.Content.ReadAsStreamAsync();
+                using var target = File.Create(targetPath);
+                var buffer = new byte[81920];
+                long done = 0;
+                int read;
+                while ((read = await source.ReadAsync(buffer)) > 0)
+                {
+                    await target.WriteAsync(buffer.AsMemory(0, read));
+                    done += read;
+                    if (total > 0) progress?.Report(done * 100.0 / total);
+                }
             }
         }
     }

@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Windows;
 using BelnoTo.WawiCutWrite.Logging;
@@ -25,8 +27,8 @@ namespace BelnoTo.WawiCutWrite
     }
 
     /// <summary>
-    /// Compares the newest release with the program's version and tells the user. It holds nothing
-    /// to release, so it stays usable after Dispose.
+    /// Compares the newest release with the program's version and offers to download and install it.
+    /// It holds nothing to release, so it stays usable after Dispose.
     /// </summary>
     public class UpdateChecker : IDisposable
     {
@@ -48,14 +50,37 @@ namespace BelnoTo.WawiCutWrite
                 if (!Version.TryParse(newest, out var newestVersion) || current == null || newestVersion <= current)
                     return MessageBoxResult.No;
 
-                MessageBox.Show($"Version {newestVersion} ist verfügbar (installiert: {current}).\nDetails im Tab \"Updates\".",
-                    "Update verfügbar", MessageBoxButton.OK, MessageBoxImage.Information);
+                if (MessageBox.Show($"Version {newestVersion} ist verfügbar (installiert: {current}).\nJetzt herunterladen und installieren?",
+                        "Update verfügbar", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
+                    await DownloadAndInstallAsync(newest);
                 return MessageBoxResult.Yes;
             }
             catch (Exception ex)
             {
                 Logger.WriteLog("Update-Prüfung fehlgeschlagen: " + ex.Message, 1, "", ex, "Methode: CheckForUpdatesAsync", "Klasse: UpdateChecker");
                 return MessageBoxResult.Cancel;
+            }
+        }
+
+        /// <summary>Downloads the release's setup into the temp folder, starts it and ends the program.</summary>
+        private static async Task DownloadAndInstallAsync(string releaseNumber)
+        {
+            var dialog = new UpdateProgressDialogALT();
+            dialog.Show();
+            try
+            {
+                var release = (await ReleaseManager.GetReleases()).First(r => r.releaseNumber == releaseNumber);
+                var setupPath = Path.Combine(Path.GetTempPath(), $"WawiCreatorSuite_Setup_{releaseNumber}.exe");
+                await ReleaseManager.DownloadSetup(release.id, setupPath, new Progress<double>(dialog.UpdateProgress));
+                dialog.SetStatus("Installation wird gestartet...");
+                Process.Start(new ProcessStartInfo(setupPath) { UseShellExecute = true });
+                Application.Current.Shutdown();
+            }
+            catch (Exception ex)
+            {
+                dialog.Close();
+                Logger.WriteLog("Update-Download fehlgeschlagen: " + ex.Message, 1, "", ex, "Methode: DownloadAndInstallAsync", "Klasse: UpdateChecker");
+                MessageBox.Show("Das Update konnte nicht heruntergeladen werden:\n" + ex.Message, "Update", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

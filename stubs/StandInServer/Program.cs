@@ -2,8 +2,10 @@
 // the program calls and that cannot be reached here. It implements only what the program sends and parses:
 //   POST /ai       the AI proxy (chat completions): the reply is built from the messages received
 //   POST /pixian   the image background service: returns the image it received
-//   GET  /release/.../WawiRelease/getWawiReleaseList, .../WawiChange/getWawiChangeList[?releaseId=N]
-//                  the release API, serving releases.json (401 without X-Api-Key)
+//   GET  /release/.../WawiRelease/getWawiReleaseList, .../WawiChange/getWawiChangeList[?releaseId=N],
+//        .../WawiRelease/getWawiReleaseSetup?releaseId=N
+//                  the release API, serving releases.json and setup.bin as every release's setup file
+//                  (401 without X-Api-Key)
 //   /v1/customers, /v1/subscriptions, /v1/billing/meter_events
 //                  billing (Stripe API): answers unpaid, no customer and no subscription; only a test's
 //                  own call (AddPaidCustomer) adds one. Meter events add to that customer's usage.
@@ -176,6 +178,16 @@ namespace StandInServer
                 if (int.TryParse(ctx.Request.QueryString["releaseId"], out var releaseId))
                     changes = changes.Where(c => (int)c["releaseId"] == releaseId);
                 Reply(ctx, 200, "application/json", new JsonArray(changes.Select(c => c.DeepClone()).ToArray()).ToJsonString());
+            }
+            else if (path.EndsWith("/WawiRelease/getWawiReleaseSetup"))
+            {
+                if (!data["releases"].AsArray().Any(r => ((int)r["id"]).ToString() == ctx.Request.QueryString["releaseId"])) { Reply(ctx, 404, "text/plain", "unbekanntes Release"); return; }
+                ctx.Response.StatusCode = 200;
+                ctx.Response.ContentType = "application/octet-stream";
+                var setup = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "setup.bin"));
+                ctx.Response.ContentLength64 = setup.Length;
+                ctx.Response.OutputStream.Write(setup);
+                ctx.Response.Close();
             }
             else Reply(ctx, 404, "text/plain", "unbekannter Pfad");
         }

@@ -95,5 +95,21 @@ namespace WawiCreatorSuite.Tests
                 StandInServer.Server.ReleaseApiKey = key;
             }
         }
+
+        [Fact]
+        public async Task ReleaseSetup_IsDownloadedWhole_WithProgressUpTo100()
+        {
+            var target = Path.Combine(TestSetup.Root, "setup.exe");
+            var reported = new List<double>();
+            await ReleaseManager.DownloadSetup(2, target, new SyncProgress(reported.Add));
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "setup.bin")), File.ReadAllBytes(target));
+            Assert.Equal(100, reported.Last());
+        }
+
+        private class SyncProgress(Action<double> report) : IProgress<double>
+        {
+            public void Report(double value) => report(value);
+        }
     }
 }
