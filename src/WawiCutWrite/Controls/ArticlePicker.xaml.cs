@@ -15,7 +15,6 @@ namespace BelnoTo.WawiCutWrite.Controls
         private bool fillingFilters;
 
         public event EventHandler<ProductScanResult> ArticleChosen;
-        public event EventHandler FilterChanged;
 
         public ArticlePicker()
         {
@@ -33,14 +32,11 @@ namespace BelnoTo.WawiCutWrite.Controls
         public int KPlattform => Channel.Plattform;
         public int KShop => Channel.Shop;
         public int KSprache => (LanguageFilterComboBox.SelectedItem as FilterItem)?.Id ?? 1;
-        public string LanguageName => (LanguageFilterComboBox.SelectedItem as FilterItem)?.Name ?? "Deutsch";
 
         /// <summary>The shop address for article links: the channel's, else the one in the settings.</summary>
         public string ShopBaseUrl => !string.IsNullOrWhiteSpace(Channel.ShopBaseUrl) ? Channel.ShopBaseUrl : main?.settingsTab?.GetShopUrl() ?? "";
 
         public List<ProductScanResult> SelectedArticles => ArticleTable.SelectedItems.OfType<ProductScanResult>().ToList();
-
-        public List<ProductScanResult> Articles => ArticleTable.ItemsSource as List<ProductScanResult> ?? new();
 
         /// <summary>Fills the filters from the database (German and JTL-Wawi first) and lists the articles.</summary>
         public void Load(MainWindow mainWindow)
@@ -50,7 +46,6 @@ namespace BelnoTo.WawiCutWrite.Controls
             if (conn == null) return;
             try
             {
-                // Selecting the defaults raises FilterChanged; the one search runs below.
                 fillingFilters = true;
                 FillFilters(OutputChannelFilterComboBox, LanguageFilterComboBox, conn);
                 fillingFilters = false;
@@ -97,7 +92,6 @@ namespace BelnoTo.WawiCutWrite.Controls
         private void FilterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (main == null || fillingFilters || OutputChannelFilterComboBox.SelectedItem == null || LanguageFilterComboBox.SelectedItem == null) return;
-            FilterChanged?.Invoke(this, EventArgs.Empty);
             Search();
         }
 
