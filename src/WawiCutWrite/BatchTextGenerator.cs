@@ -82,7 +82,7 @@ namespace BelnoTo.WawiCutWrite
             item.CandidateCount = candidates.Count;
             item.CandidateInputWords = candidates.Sum(c => WordCountHelper.CountWords(c.KurzBeschreibung ?? "") + WordCountHelper.CountWords(c.LangBeschreibung ?? ""));
             item.CandidateInputCharged = item.CandidateInputWords / 3;
-            LinkingService.IncrementLinkUsageBatch(candidates.Where(c => linked.Contains(c.ShopUrl)).Select(c => c.KArtikel).ToList(), item.kSprache, item.kPlattform, item.kShop);
+            LinkingService.IncrementLinkUsageBatch(candidates.Where(c => linked.Contains("href=\"" + c.ShopUrl + "\"")).Select(c => c.KArtikel).ToList(), item.kSprache, item.kPlattform, item.kShop);
         }
     }
 }
