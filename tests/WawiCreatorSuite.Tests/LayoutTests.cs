@@ -48,5 +48,19 @@ namespace WawiCreatorSuite.Tests
                 File.Delete(Path.Combine(TestSetup.WawiCutFolder, "layout-fonts.json"));
             }
         }
+
+        [Fact]
+        public void FaqJsonLd_KeepsEncodedTagsAsTextInsideItsScript()
+        {
+            var layout = new LayoutInfo { Namespace = "wcs-t", TemplateHtml = "<div>{{faq.jsonld}}</div>" };
+            var content = new LayoutContent { Faq = new FaqContent { IncludeJsonLd = true } };
+            content.Faq.Items.Add(new FaqItem { Question = "Passt &lt;b&gt;das&lt;/b&gt;?", Answer = "Ja &lt;/script&gt;&lt;i&gt;x" });
+
+            var html = TemplateRenderer.Render(layout, content, null);
+
+            Assert.Contains("\"name\": \"Passt \\u003cb\\u003edas\\u003c/b\\u003e?\"", html);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(html, "</script>"));
+            Assert.DoesNotContain("<i>", html);
+        }
     }
 }

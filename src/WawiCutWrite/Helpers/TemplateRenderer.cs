@@ -480,7 +480,10 @@ public static class TemplateRenderer
             .Replace("\"", "\\\"")
             .Replace("\n", "\\n")
             .Replace("\r", "\\r")
-            .Replace("\t", "\\t");
+            .Replace("\t", "\\t")
+            // Decoded angle brackets stay JSON escapes, so no tag can close the script block.
+            .Replace("<", "\\u003c")
+            .Replace(">", "\\u003e");
         return "\"" + escaped + "\"";
     }
 }
