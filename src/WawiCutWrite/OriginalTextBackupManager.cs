@@ -217,8 +217,9 @@ namespace BelnoTo.WawiCutWrite
             {
                 if (!Directory.Exists(BackupPath)) return;
                 // Comparison ignores case; a null keep list deletes every file matching the
-                // prefix.
-                var keepSet = new HashSet<string>(keepArtikelnummern ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+                // prefix. Keep entries get the file name's "_" for "/", "\" and ":".
+                var keepSet = new HashSet<string>((keepArtikelnummern ?? Array.Empty<string>())
+                    .Select(a => a.Replace("/", "_").Replace("\\", "_").Replace(":", "_")), StringComparer.OrdinalIgnoreCase);
                 var files = Directory.EnumerateFiles(BackupPath, artikelnummerPrefix + "*.xml");
                 foreach (var f in files)
                 {

@@ -23,6 +23,12 @@ namespace WawiCreatorSuite.Tests
             Assert.Equal(new[] { "Original", "Version 1" }, versions.Select(v => v.VersionLabel));
             Assert.Equal("ki lang", versions[1].LongDescription);
             Assert.Empty(OriginalTextBackupManager.GetVersions("V-1", 1, 2, 4));
+
+            OriginalTextBackupManager.SaveBackup("K/1", 1, 1, 0, "a", "a", "", "");
+            OriginalTextBackupManager.SaveBackup("K/2", 1, 1, 0, "b", "b", "", "");
+            OriginalTextBackupManager.DeleteVersionsForPrefixExcept("K", new[] { "K/1" });
+            Assert.Single(OriginalTextBackupManager.GetVersions("K/1", 1, 1, 0));
+            Assert.Empty(OriginalTextBackupManager.GetVersions("K/2", 1, 1, 0));
         }
 
         [Fact]
