@@ -1619,7 +1619,7 @@ namespace BelnoTo.WawiCutWrite
                 // The backup is written before the update. CreateBackup logs its own errors and
                 // does not rethrow, so the database update still proceeds when the file could not
                 // be written.
-                CreateBackup(currentArtikelnummer, _originalHtmlRaw);
+                CreateBackup(currentArtikelnummer, _originalHtmlRaw, currentKSprache, currentKPlattform, currentKShop);
                 SaveHtmlToDatabase(currentKArtikel, cleaned, currentKSprache, currentKPlattform, currentKShop);
                 MarkArticleAsCleaned(currentArtikelnummer, currentKSprache, currentKPlattform, currentKShop);
                 
@@ -1727,7 +1727,7 @@ namespace BelnoTo.WawiCutWrite
                         // and no update but still counts as processed.
                         if (!string.IsNullOrEmpty(originalHtml))
                         {
-                            CreateBackup(artikelnummer, originalHtml);
+                            CreateBackup(artikelnummer, originalHtml, kSprache, kPlattform, kShop);
                             
                             // Batch runs always use the default options, whatever mode or
                             // checkboxes are selected in the panel.
@@ -1828,7 +1828,7 @@ namespace BelnoTo.WawiCutWrite
 
         /// <summary>
         /// The UPDATE only changes an existing row for the exact four-part key. When no such row
-        /// exists, zero rows are affected and nothing is inserted or reported.
+        /// exists, nothing is inserted and the save fails with an error.
         /// </summary>
         private void SaveHtmlToDatabase(int kArtikel, string html, int kSprache, int kPlattform, int kShop)
         {
@@ -1844,27 +1844,28 @@ namespace BelnoTo.WawiCutWrite
             cmd.Parameters.AddWithValue("@kSprache", kSprache);
             cmd.Parameters.AddWithValue("@kPlattform", kPlattform);
             cmd.Parameters.AddWithValue("@kShop", kShop);
-            cmd.ExecuteNonQuery();
+            if (cmd.ExecuteNonQuery() == 0)
+                throw new InvalidOperationException("Für diesen Ausgabekanal und diese Sprache ist keine Beschreibung gespeichert; es wurde nichts geändert.");
         }
 
-        private void CreateBackup(string artikelnummer, string originalHtml)
+        private void CreateBackup(string artikelnummer, string originalHtml, int kSprache, int kPlattform, int kShop)
         {
             try
             {
                 string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 // The name has one-second resolution. Two backups of the same article number
                 // within the same second map to the same file, and WriteAllText overwrites the
-                // earlier one.
-                string fileName = $"{artikelnummer}_{timestamp}.json";
+                // earlier one. Characters not allowed in a file name become "_".
+                string fileName = $"{string.Join("_", artikelnummer.Split(Path.GetInvalidFileNameChars()))}_{timestamp}.json";
                 string filePath = Path.Combine(backupPath, fileName);
 
                 var backupData = new
                 {
                     Artikelnummer = artikelnummer,
                     Timestamp = timestamp,
-                    kSprache = currentKSprache,
-                    kPlattform = currentKPlattform,
-                    kShop = currentKShop,
+                    kSprache,
+                    kPlattform,
+                    kShop,
                     OriginalHtml = originalHtml
                 };
 
