@@ -409,9 +409,8 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                 1,
                 "", null, "Methode: ExtractContent",
                 "Klasse: AiApiService");
-            // An unknown shape yields an empty string, which CallStandard still reports as
-            // Success.
-            return "";
+            // An unknown shape is an error, which CallStandard reports as a failed result.
+            throw new System.IO.InvalidDataException("Antwort der KI konnte nicht gelesen werden.");
         }
 
         /// <summary>

@@ -31,9 +31,9 @@ namespace BelnoTo.WawiCreatorSuite.Manager
         private static readonly string[] FillerWords = new[]
         {
             "sehr", "eigentlich", "quasi", "sozusagen",
-            "natuerlich", "selbstverstaendlich", "tatsaechlich",
-            "grundsaetzlich", "letztendlich", "generell",
-            "irgendwie", "gewissermassen", "bekanntlich",
+            "natürlich", "selbstverständlich", "tatsächlich",
+            "grundsätzlich", "letztendlich", "generell",
+            "irgendwie", "gewissermaßen", "bekanntlich",
             "offensichtlich", "prinzipiell",
         };
 
@@ -424,8 +424,8 @@ namespace BelnoTo.WawiCreatorSuite.Manager
 
             foreach (var filler in FillerWords)
             {
-                // Filler words are matched as whole words, ignoring case; the list uses
-                // ae/oe/ue/ss spellings, so forms written with umlauts or ß are not found.
+                // Filler words are matched as whole words, ignoring case, in their umlaut and ß
+                // spellings.
                 var matches = Regex.Matches(text, @"\b" + Regex.Escape(filler) + @"\b", RegexOptions.IgnoreCase);
                 if (matches.Count > 0)
                     result.Add((filler, matches.Count));

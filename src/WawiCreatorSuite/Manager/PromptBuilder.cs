@@ -118,7 +118,9 @@ namespace BelnoTo.WawiCreatorSuite.Manager
             }
 
             // Reached only when every other source failed. Defaults are added to the existing
-            // maps, which Reload clears beforehand.
+            // maps, which are empty when Reload loads. Nothing of a rejected file is reported.
+            _rawJson = "";
+            _version = "";
             LoadFallbackDefaults();
             _isCustom = false;
         }
@@ -212,16 +214,16 @@ namespace BelnoTo.WawiCreatorSuite.Manager
         }
 
         /// <summary>
-        /// Runs under the same lock as instance creation, but readers take no lock and may see the
-        /// maps while they are being refilled.
+        /// Runs under the same lock as instance creation. The sources are read into fresh maps that
+        /// then replace the current ones, so readers without a lock never see a half-filled map.
         /// </summary>
         public void Reload()
         {
             lock (_lock)
             {
-                _sharedBlocks.Clear();
-                _profiles.Clear();
-                Load();
+                var fresh = new PromptBuilder();
+                fresh.Load();
+                (_sharedBlocks, _profiles, _rawJson, _version, _isCustom) = (fresh._sharedBlocks, fresh._profiles, fresh._rawJson, fresh._version, fresh._isCustom);
             }
         }
 
@@ -235,9 +237,8 @@ namespace BelnoTo.WawiCreatorSuite.Manager
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
 
-            // Parse version
-            if (root.TryGetProperty("version", out var versionEl))
-                _version = versionEl.GetString() ?? "";
+            // Parse version; a file without one reports none.
+            _version = root.TryGetProperty("version", out var versionEl) ? versionEl.GetString() ?? "" : "";
 
             // Parse shared_blocks
             _sharedBlocks.Clear();

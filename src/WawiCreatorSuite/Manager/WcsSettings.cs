@@ -46,10 +46,12 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                     {
                         if (_instance == null)
                         {
-                            // Load runs inside the lock, so callers of Instance always get
-                            // settings already read from disk.
-                            _instance = new WcsSettings();
-                            _instance.Load();
+                            // Load runs inside the lock and the instance is published only
+                            // afterwards, so callers of Instance always get settings already read
+                            // from disk.
+                            var settings = new WcsSettings();
+                            settings.Load();
+                            _instance = settings;
                         }
                     }
                 }
