@@ -309,8 +309,9 @@ namespace BelnoTo.WawiCutWrite
                 // UI aktualisieren
                 Dispatcher.Invoke(() =>
                 {
-                    OutputChannelFilterComboBox.ItemsSource = availableOutputChannels;
-                    LanguageFilterComboBox.ItemsSource = availableLanguages;
+                    // Copies, so a reload hands the combo boxes new lists and they show the new entries.
+                    OutputChannelFilterComboBox.ItemsSource = availableOutputChannels.ToList();
+                    LanguageFilterComboBox.ItemsSource = availableLanguages.ToList();
 
                     // Defaults setzen: erster Ausgabekanal = JTL-Wawi, Sprache = Deutsch
                     OutputChannelFilterComboBox.SelectedIndex = 0;

@@ -392,10 +392,10 @@ namespace BelnoTo.WawiCutWrite
                     UpdateLinkStatusDisplay();
                     ShowUnsavedChangesHint(true);
 
-                    // The success message reports the count of all ticked articles. At most two of
-                    // them were actually passed to linking.
+                    // The success message reports the articles passed to linking, at most two of
+                    // the ticked ones.
                     main?.ShowGlobalProgressSuccess("Links erfolgreich eingefügt",
-                        $"{selected.Count} Artikel verlinkt",
+                        $"{articlesForLinking.Count} Artikel verlinkt",
                         "Neue Version in Spalte 3 erstellt"
                     );
                 }

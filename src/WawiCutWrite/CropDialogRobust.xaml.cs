@@ -746,8 +746,8 @@ namespace BelnoTo.WawiCutWrite
 
             // Clamping keeps the frame on the canvas. Width uses the clamped left, so dragging
             // past the left edge shortens the frame.
-            left = Math.Max(0, left);
-            top = Math.Max(0, top);
+            if (left < 0) { width += left; left = 0; }
+            if (top < 0) { height += top; top = 0; }
             width = Math.Min(_canvasWidth - left, width);
             height = Math.Min(_canvasHeight - top, height);
 
@@ -1171,6 +1171,8 @@ namespace BelnoTo.WawiCutWrite
 
             // Panel-Sichtbarkeit
             BackgroundColorPanel.Visibility = _isFreigestellt ? Visibility.Visible : Visibility.Collapsed;
+            // The hex input starts with the saved colour, so its preview applies that colour.
+            HexColorInput.Text = $"{_currentBgColor.R:X2}{_currentBgColor.G:X2}{_currentBgColor.B:X2}";
             UpdateCustomColorPreview();
             UpdateSelectedColorButton();
         }

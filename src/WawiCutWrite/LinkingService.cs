@@ -363,7 +363,7 @@ namespace BelnoTo.WawiCutWrite
             {
                 // Rejected only when a blacklisted heading phrase appears and a list holds at
                 // least 2 links in a row.
-                if (Regex.IsMatch(htmlText, @"<(ul|ol)>\s*(<li>\s*<a\s+href){2,}", RegexOptions.IgnoreCase))
+                if (Regex.IsMatch(htmlText, @"<(ul|ol)>\s*(<li>\s*<a\s+href[^>]*>[^<]*</a>\s*</li>\s*){2,}", RegexOptions.IgnoreCase))
                 {
                     return (false, "Link-Block/Liste am Ende des Textes gefunden");
                 }

@@ -278,10 +278,12 @@ namespace BelnoTo.WawiCutWrite.Helpers
             {
                 // Absatz als Frage übernehmen, wenn er auf ? endet,
                 // den nächsten Absatz als Antwort
-                for (int i = 0; i < block.Paragraphs.Count - 1; i += 2)
+                for (int i = 0; i < block.Paragraphs.Count - 1; i++)
                 {
-                    // Pairs run 0/1, 2/3 and so on; with an odd count the last paragraph is never
-                    // read, so the fallback to an empty answer never applies.
+                    // A paragraph that is no question is skipped on its own; a question takes the
+                    // next paragraph as its answer, so an intro paragraph does not shift the pairs.
+                    // The last paragraph is never read as a question, so the fallback to an empty
+                    // answer never applies.
                     string q = StripHtml(block.Paragraphs[i]);
                     string a = i + 1 < block.Paragraphs.Count
                         ? StripHtml(block.Paragraphs[i + 1])
@@ -293,6 +295,7 @@ namespace BelnoTo.WawiCutWrite.Helpers
                     if (q.EndsWith("?") || q.Contains("<strong>"))
                     {
                         faq.Items.Add(new FaqItem { Question = q, Answer = a });
+                        i++;
                     }
                 }
             }
