@@ -571,6 +571,7 @@ namespace BelnoTo.WawiCutWrite
                     // Each show starts a fresh stopwatch and timer that update the mm:ss display
                     // once per second.
                     _progressStopwatch = Stopwatch.StartNew();
+                    _progressTimer?.Stop();
                     _progressTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                     _progressTimer.Tick += (s, e) =>
                     {
@@ -645,6 +646,7 @@ namespace BelnoTo.WawiCutWrite
                     ManualStepControl = true;
                     GlobalProgressOverlay.Visibility = Visibility.Visible;
                     _progressStopwatch = Stopwatch.StartNew();
+                    _progressTimer?.Stop();
                     _progressTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                     _progressTimer.Tick += (s, e) =>
                     {
@@ -719,6 +721,7 @@ namespace BelnoTo.WawiCutWrite
                     // an earlier custom layout are left unchanged.
                     ResetGlobalProgressSteps();
                     _progressStopwatch = Stopwatch.StartNew();
+                    _progressTimer?.Stop();
                     _progressTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                     _progressTimer.Tick += (s, e) =>
                     {
@@ -792,6 +795,7 @@ namespace BelnoTo.WawiCutWrite
                     GlobalProgressHint.Text = "Bitte warten – die KI fügt interne Links ein.";
                     GlobalProgressOverlay.Visibility = Visibility.Visible;
                     _progressStopwatch = Stopwatch.StartNew();
+                    _progressTimer?.Stop();
                     _progressTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                     _progressTimer.Tick += (s, e) =>
                     {
@@ -851,6 +855,7 @@ namespace BelnoTo.WawiCutWrite
                     ManualStepControl = true;
                     GlobalProgressOverlay.Visibility = Visibility.Visible;
                     _progressStopwatch = Stopwatch.StartNew();
+                    _progressTimer?.Stop();
                     _progressTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                     _progressTimer.Tick += (s, e) =>
                     {

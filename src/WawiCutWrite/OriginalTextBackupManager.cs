@@ -182,7 +182,10 @@ namespace BelnoTo.WawiCutWrite
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Logger.WriteLog("Fehler beim Löschen einer Text-Version: " + ex.Message, 1, "", ex, "Methode: DeleteVersion", "Klasse: OriginalTextBackupManager", "");
+            }
         }
 
         /// <summary>

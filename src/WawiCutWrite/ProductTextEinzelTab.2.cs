@@ -125,9 +125,9 @@ namespace BelnoTo.WawiCutWrite
                 GenerateProductLinksButton.IsEnabled = InternalLinkingCheckBox.IsChecked == true;
                 main?.SetGlobalProgressDone();
                 // Leaves the finished progress state visible for 800 ms before the overlay is
-                // hidden.
+                // hidden, unless a new run has started meanwhile.
                 await Task.Delay(800);
-                main?.ShowGlobalProgressCustom(false, "", "");
+                if (!_isBusy) main?.ShowGlobalProgressCustom(false, "", "");
             }
         }
     }

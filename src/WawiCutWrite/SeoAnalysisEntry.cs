@@ -139,16 +139,16 @@ namespace BelnoTo.WawiCutWrite
             }
             catch
             {
-                // On an unreadable file the cache starts empty and the next save overwrites the
-                // file, so the unreadable content is lost.
+                // On an unreadable file the cache starts empty and is not marked loaded: the next
+                // call reads the file again, and nothing is saved over it until a read succeeds.
                 _cache = new Dictionary<string, SeoAnalysisEntry>();
-                _cacheLoaded = true;
                 Logging.Logger.WriteLog("Fehler beim Laden der SEO-Analyse-Datei. Ein neuer Cache wird erstellt.", 2, "", null, "Methode: LoadCacheIfNeeded", "Klasse: SeoAnalysisManager");
             }
         }
 
         private static void SaveToFile()
         {
+            if (!_cacheLoaded) return;
             try
             {
                 string json = System.Text.Json.JsonSerializer.Serialize(_cache,

@@ -124,7 +124,10 @@ namespace BelnoTo.WawiCutWrite
             {
                 var conn = new SqlConnection(connString);
                 await conn.OpenAsync();
+                // A connection opened before is closed and released once the new one replaces it.
+                var previous = DbConnection;
                 DbConnection = conn;
+                previous?.Dispose();
                 if(messages) main?.ShowToastSuccess("JTL-Datenbankverbindung hergestellt.");
 
                 SaveConfig(server, db, user, pass);
@@ -792,15 +795,16 @@ namespace BelnoTo.WawiCutWrite
         /// <summary>
         /// Speichert die Shop-URL in shop-url.json
         /// </summary>
-        private void SaveShopUrlConfig()
+        private bool SaveShopUrlConfig()
         {
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(shopUrlPath)!);
                 var data = new { shop_url = GetShopUrl() };
                 File.WriteAllText(shopUrlPath, JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
+                return true;
             }
-            catch { /* Ignorieren */ }
+            catch { return false; }
         }
 
         /// <summary>
@@ -819,7 +823,11 @@ namespace BelnoTo.WawiCutWrite
                 url = "https://" + url;
                 ShopUrlInput.Text = url;
             }
-            SaveShopUrlConfig();
+            if (!SaveShopUrlConfig())
+            {
+                main?.ShowGlobalProgressError("Fehler", new[] { "Die Shop-URL konnte nicht gespeichert werden." });
+                return;
+            }
             main?.layoutDesignTab?.UpdateShopUrlDisplay();
             main?.ShowToastSuccess("Shop-URL gespeichert: " + url);
         }
@@ -1139,11 +1147,13 @@ namespace BelnoTo.WawiCutWrite
                 SettingsUserControl_DebugModusStillActiveTime.Content = "02:00:00";
             }
 
+            // The task keeps its own token, since StopCountdownTimer disposes and clears the field.
+            var countdownToken = _countdownCancellationTokenSource.Token;
             Task.Run(async () =>
             {
                 DateTime endTime = startTime.AddHours(2);
 
-                while (DateTime.Now < endTime && _countdownCancellationTokenSource != null && !_countdownCancellationTokenSource.Token.IsCancellationRequested)
+                while (DateTime.Now < endTime && !countdownToken.IsCancellationRequested)
                     {
                         TimeSpan remainingTimeSpan = endTime - DateTime.Now;
                         string timeString = $"{remainingTimeSpan.Hours:D2}:{remainingTimeSpan.Minutes:D2}:{remainingTimeSpan.Seconds:D2}";
@@ -1155,7 +1165,7 @@ namespace BelnoTo.WawiCutWrite
 
                         try
                         {
-                            await Task.Delay(1000, _countdownCancellationTokenSource.Token);
+                            await Task.Delay(1000, countdownToken);
                         }
                         catch (OperationCanceledException)
                         {
@@ -1163,20 +1173,17 @@ namespace BelnoTo.WawiCutWrite
                         }
                     }
                     // Timer abgelaufen - Debug-Modus automatisch deaktivieren
-                    if (_countdownCancellationTokenSource != null)
+                    if (!countdownToken.IsCancellationRequested)
                     {
-                        if (!_countdownCancellationTokenSource.Token.IsCancellationRequested)
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
-                            Application.Current.Dispatcher.Invoke(() =>
-                            {
-                                SettingsUserControl_DebugModusStillActiveTime.Content = "00:00:00";
-                                // Ends debug mode as switching the toggle off does (Unchecked → StopDebugModus).
-                                SettingsUserControl_DebugModusOnOff.IsChecked = false;
-                            });
-                            main.debugMode = false;
-                        }
+                            SettingsUserControl_DebugModusStillActiveTime.Content = "00:00:00";
+                            // Ends debug mode as switching the toggle off does (Unchecked → StopDebugModus).
+                            SettingsUserControl_DebugModusOnOff.IsChecked = false;
+                        });
+                        main.debugMode = false;
                     }
-                }, _countdownCancellationTokenSource.Token);
+                }, countdownToken);
 
         }
 

@@ -1984,11 +1984,12 @@ namespace BelnoTo.WawiCutWrite
                 if (val == 195 && i + 1 < chars.Length)
                 {
                     int nextVal = (int)chars[i + 1];
-                    if (nextVal >= 160 && nextVal <= 191)
+                    if (nextVal >= 128 && nextVal <= 191)
                     {
-                        // When the first character is 195 and the next is between 160 and 191, the
+                        // When the first character is 195 and the next is between 128 and 191, the
                         // pair is replaced by a single character equal to the second plus 64. For
-                        // example, 195 followed by 164 becomes character 228.
+                        // example, 195 followed by 164 becomes character 228, and 195 followed by
+                        // 159 becomes ß.
                         result.Append((char)(nextVal + 64));
                         i++;
                         continue;

@@ -1264,7 +1264,7 @@ namespace BelnoTo.WawiCutWrite
                 foreach (var child in catItem.Items)
                 {
                     if (child is TreeViewItem tvi && tvi.Header is CheckBox cb
-                        && cb.IsChecked == true && cb.Tag is int id)
+                        && cb.IsChecked == true && cb.Tag is int id && !ids.Contains(id))
                     {
                         ids.Add(id);
                     }
@@ -1397,12 +1397,12 @@ namespace BelnoTo.WawiCutWrite
                             JsonElement result = JsonSerializer.Deserialize<JsonElement>(responseText);
                             // The article list is synced only after the shop reports success for
                             // the design. It is skipped when no article is ticked. A failure of
-                            // this second request is swallowed, so the status line still reports
-                            // success.
+                            // this second request is named in the status line.
                             if (result.TryGetProperty("success", out var successElement) && successElement.GetBoolean())
                             {
                                 // Artikel-Whitelist synchronisieren
                                 List<int> articleIds = GetWhitelistedArticleIds();
+                                bool articlesSynced = false;
                                 if (articleIds.Count > 0)
                                 {
                                     try
@@ -1419,7 +1419,7 @@ namespace BelnoTo.WawiCutWrite
                                         {
                                             WriteIndented = false
                                         }), System.Text.Encoding.UTF8, "application/json");
-                                        await client.PostAsync(articlesUrl, articlesContent);
+                                        articlesSynced = (await client.PostAsync(articlesUrl, articlesContent)).IsSuccessStatusCode;
                                     }
                                     catch
                                     {
@@ -1432,7 +1432,8 @@ namespace BelnoTo.WawiCutWrite
                                 string updatedAt = result.TryGetProperty("updated_at", out var updatedAtElement)
                                     ? (updatedAtElement.GetString() ?? "")
                                     : "";
-                                string whitelistInfo = articleIds.Count > 0 ? $" | {articleIds.Count} Artikel auf Whitelist" : "";
+                                string whitelistInfo = articleIds.Count == 0 ? ""
+                                    : articlesSynced ? $" | {articleIds.Count} Artikel auf Whitelist" : " | Artikel-Whitelist nicht übertragen";
                                 ShopSendStatus.Text = "Design aktiv im Shop!\nTemplate: " + templateId + whitelistInfo + "\nGespeichert: " + updatedAt;
                                 ShopSendStatus.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#28a745"));
                             }
@@ -1642,7 +1643,7 @@ namespace BelnoTo.WawiCutWrite
                         {
                             string licenseFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WawiCut", "license.json");
                             // Without a license file, no reset request is sent and the status line
-                            // keeps its previous text.
+                            // says so.
                             if (File.Exists(licenseFile))
                             {
                                 string licenseJson = File.ReadAllText(licenseFile);
@@ -1680,6 +1681,10 @@ namespace BelnoTo.WawiCutWrite
                                         }
                                     }
                                 }
+                            }
+                            else
+                            {
+                                ShopSendStatus.Text = "Lokal zurueckgesetzt (keine Lizenzdatei, Shop nicht zurueckgesetzt).";
                             }
                         }
                         catch (Exception ex)
