@@ -44,8 +44,8 @@ namespace BelnoTo.WawiCutWrite
                 };
 
                 // One file per article number, so a new save overwrites the earlier analysis for
-                // that article.
-                var filePath = Path.Combine(BasePath, $"{artikelnummer}_analysis.json");
+                // that article; characters not allowed in a file name become "_".
+                var filePath = Path.Combine(BasePath, $"{string.Join("_", artikelnummer.Split(Path.GetInvalidFileNameChars()))}_analysis.json");
                 var jsonData = JsonSerializer.Serialize(analysisData, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(filePath, jsonData);
             }
@@ -67,7 +67,7 @@ namespace BelnoTo.WawiCutWrite
         {
             try
             {
-                var filePath = Path.Combine(BasePath, $"{artikelnummer}_analysis.json");
+                var filePath = Path.Combine(BasePath, $"{string.Join("_", artikelnummer.Split(Path.GetInvalidFileNameChars()))}_analysis.json");
 
                 if (!File.Exists(filePath))
                 {
