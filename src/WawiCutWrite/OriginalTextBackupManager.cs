@@ -220,10 +220,8 @@ namespace BelnoTo.WawiCutWrite
             {
                 if (!Directory.Exists(BackupPath)) return;
                 // Comparison ignores case; a null keep list deletes every file matching the
-                // prefix. Keep entries get the file name's "_" for "/", "\", ":" and other
-                // characters not allowed in a file name.
-                var keepSet = new HashSet<string>((keepArtikelnummern ?? Array.Empty<string>())
-                    .Select(a => string.Join("_", a.Replace("/", "_").Replace("\\", "_").Replace(":", "_").Split(Path.GetInvalidFileNameChars()))), StringComparer.OrdinalIgnoreCase);
+                // prefix. Keep entries are compared in the file name's form.
+                var keepSet = new HashSet<string>((keepArtikelnummern ?? Array.Empty<string>()).Select(SafeArtikelnummer), StringComparer.OrdinalIgnoreCase);
                 var files = Directory.EnumerateFiles(BackupPath, artikelnummerPrefix + "*.xml");
                 foreach (var f in files)
                 {
@@ -390,11 +388,15 @@ namespace BelnoTo.WawiCutWrite
 
         private static string GetBackupFileName(string artikelnummer, int kSprache, int kPlattform, int kShop)
         {
-            // Separators, colons and other characters not allowed in a file name become "_" so the
-            // item number cannot point into other folders or form an invalid name, e.g. "A/1" with
-            // language 1, platform 2, shop 3 gives "A_1_S1_P2_SH3.xml".
-            var safeArtikelnummer = string.Join("_", artikelnummer.Replace("/", "_").Replace("\\", "_").Replace(":", "_").Split(Path.GetInvalidFileNameChars()));
-            return $"{safeArtikelnummer}_S{kSprache}_P{kPlattform}_SH{kShop}.xml";
+            // "A/1" with language 1, platform 2, shop 3 gives "A_1_S1_P2_SH3.xml".
+            return $"{SafeArtikelnummer(artikelnummer)}_S{kSprache}_P{kPlattform}_SH{kShop}.xml";
         }
+
+        /// <summary>
+        /// Separators, colons and other characters not allowed in a file name become "_", so the
+        /// item number cannot point into other folders or form an invalid name.
+        /// </summary>
+        private static string SafeArtikelnummer(string artikelnummer) =>
+            string.Join("_", artikelnummer.Replace("/", "_").Replace("\\", "_").Replace(":", "_").Split(Path.GetInvalidFileNameChars()));
     }
 }
