@@ -65,7 +65,7 @@ namespace BelnoTo.WawiCutWrite
         /// <summary>Downloads the release's setup into the temp folder, starts it and ends the program.</summary>
         private static async Task DownloadAndInstallAsync(string releaseNumber)
         {
-            var dialog = new UpdateProgressDialogALT();
+            var dialog = new UpdateProgressDialog();
             dialog.Show();
             try
             {

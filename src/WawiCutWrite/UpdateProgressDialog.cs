@@ -8,12 +8,12 @@ namespace BelnoTo.WawiCutWrite
     /// Builds its whole layout in code, without XAML, so the field references are set directly in
     /// CreateContent.
     /// </summary>
-    public class UpdateProgressDialogALT : Window
+    public class UpdateProgressDialog : Window
     {
         private ProgressBar progressBar;
         private TextBlock statusText;
 
-        public UpdateProgressDialogALT()
+        public UpdateProgressDialog()
         {
             InitializeWindow();
             CreateContent();

@@ -7,7 +7,7 @@ namespace BelnoTo.WawiCutWrite
     {
         public LoadingWindow()
         {
-            // Loads the markup from loadingwindow.xaml; without it the window stays blank.
+            // Loads the markup from LoadingWindow.xaml; without it the window stays blank.
             InitializeComponent();
         }
     }
