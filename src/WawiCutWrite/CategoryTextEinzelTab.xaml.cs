@@ -351,12 +351,12 @@ namespace BelnoTo.WawiCutWrite
                 {
                     main?.SetGlobalProgressStep(2);
                     main?.SetGlobalProgressLabel("Links werden validiert");
-                    // Validation reports which candidate IDs are missing. A single repair attempt
-                    // targets only those.
-                    var (linksOk, missingIds) = LinkingService.ValidateGeneratedLinks(linkedText, articlesForLinking, totalCandidateCount);
+                    // Validation reports the first problem it finds. A single repair attempt is
+                    // given that error.
+                    var (linksOk, error) = LinkingService.ValidateGeneratedLinks(linkedText, articlesForLinking, totalCandidateCount);
                     if (!linksOk)
                     {
-                        string? repaired = await LinkingService.RepairLinkedText(linkedText, articlesForLinking, totalCandidateCount, missingIds);
+                        string? repaired = await LinkingService.RepairLinkedText(linkedText, articlesForLinking, totalCandidateCount, error);
                         // An empty repair result keeps the unrepaired linked text instead of
                         // discarding it.
                         if (!string.IsNullOrEmpty(repaired)) linkedText = repaired;

@@ -28,8 +28,8 @@ namespace BelnoTo.WawiCutWrite
         };
 
         /// <summary>
-        /// All layouts of the catalogue, templates loaded. The flag is not visible in any caller's
-        /// meaning; true also lists layouts whose template file is missing.
+        /// All layouts of the catalogue, templates loaded; includeWithoutTemplate also lists layouts
+        /// whose template file is missing.
         /// </summary>
         public List<LayoutInfo> GetLayouts(bool includeWithoutTemplate)
         {

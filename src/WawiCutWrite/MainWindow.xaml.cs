@@ -28,7 +28,7 @@ namespace BelnoTo.WawiCutWrite
         public WawiReadinessCategoryTab wawiReadinessCategoryTab;
         public WawiArticleCleanHTML wawiArticleCleanHtmlTab;
         public WawiPicKatTab wawiPicKatTab;
-        public WawiCutTab wawicutTabControl;
+        public WawiCutTab wawiCutTab;
         public UpdateTab updateTab;
         public WawiAttributeExtractorTab wawiAttributeExtractorTab;
         public ShopAnalyseTab shopAnalyseTab;
@@ -126,8 +126,8 @@ namespace BelnoTo.WawiCutWrite
             cleanHtmlTab = new TabItem { Header = "HTML-Bereinigung", Content = wawiArticleCleanHtmlTab, IsEnabled = false };
             tabs.Items.Add(cleanHtmlTab);
 
-            wawicutTabControl = new WawiCutTab(this);
-            cutTab = new TabItem { Header = "Bilder freistellen", Content = wawicutTabControl, IsEnabled = false};
+            wawiCutTab = new WawiCutTab(this);
+            cutTab = new TabItem { Header = "Bilder freistellen", Content = wawiCutTab, IsEnabled = false};
             tabs.Items.Add(cutTab);
 
             wawiPicKatTab = new WawiPicKatTab(this);

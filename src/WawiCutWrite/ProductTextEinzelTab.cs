@@ -141,17 +141,17 @@ namespace BelnoTo.WawiCutWrite
                     {
                         main?.SetGlobalProgressStep(++currentStep);
                         main?.SetGlobalProgressLabel("Langbeschreibung wird erstellt");
-                        var r1 = await AiApiService.Generate("product_long", variables, progress);
+                        var longResult = await AiApiService.Generate("product_long", variables, progress);
                         // A failed or empty result leaves the target textbox unchanged and adds no
                         // words. That field keeps whatever text it held before.
-                        if (r1.Success && !string.IsNullOrWhiteSpace(r1.Content))
+                        if (longResult.Success && !string.IsNullOrWhiteSpace(longResult.Content))
                         {
-                            string longText = r1.Content;
+                            string longText = longResult.Content;
                             // Strong tags are applied before counting, so billing counts the words
                             // of the text as displayed.
                             longText = SeoStrongTagHelper.ApplySeoStrongTags(longText, _genArtName, _genKategorien, _genHersteller);
                             GeneratedLongTextBox.Text = longText;
-                            totalUsedWords += AiApiService.CalculateBilledWords(WordCountHelper.CountWords(longText), r1);
+                            totalUsedWords += AiApiService.CalculateBilledWords(WordCountHelper.CountWords(longText), longResult);
                         }
                     }
 
@@ -159,11 +159,11 @@ namespace BelnoTo.WawiCutWrite
                     {
                         main?.SetGlobalProgressStep(++currentStep);
                         main?.SetGlobalProgressLabel("Kurzbeschreibung wird erstellt");
-                        var r1 = await AiApiService.Generate(ResolveShortDescProfile(), variables, progress);
-                        if (r1.Success && !string.IsNullOrWhiteSpace(r1.Content))
+                        var shortResult = await AiApiService.Generate(ResolveShortDescProfile(), variables, progress);
+                        if (shortResult.Success && !string.IsNullOrWhiteSpace(shortResult.Content))
                         {
-                            GeneratedShortTextBox.Text = r1.Content;
-                            totalUsedWords += AiApiService.CalculateBilledWords(WordCountHelper.CountWords(r1.Content), r1);
+                            GeneratedShortTextBox.Text = shortResult.Content;
+                            totalUsedWords += AiApiService.CalculateBilledWords(WordCountHelper.CountWords(shortResult.Content), shortResult);
                         }
                     }
 
@@ -171,14 +171,14 @@ namespace BelnoTo.WawiCutWrite
                     {
                         main?.SetGlobalProgressStep(++currentStep);
                         main?.SetGlobalProgressLabel("Title Tag wird erstellt");
-                        var r3 = await AiApiService.Generate("product_title", variables, progress);
-                        if (r3.Success && !string.IsNullOrWhiteSpace(r3.Content))
+                        var titleResult = await AiApiService.Generate("product_title", variables, progress);
+                        if (titleResult.Success && !string.IsNullOrWhiteSpace(titleResult.Content))
                         {
                             // Tags and surrounding quotes are stripped before counting. The billed
                             // count is based on the cleaned title, not the raw response.
-                            string cleanedTitle = System.Text.RegularExpressions.Regex.Replace(r3.Content, @"<[^>]+>", "").Trim().Trim('"', '\'');
+                            string cleanedTitle = System.Text.RegularExpressions.Regex.Replace(titleResult.Content, @"<[^>]+>", "").Trim().Trim('"', '\'');
                             GeneratedTitleTextBox.Text = cleanedTitle;
-                            totalUsedWords += AiApiService.CalculateBilledWords(WordCountHelper.CountWords(cleanedTitle), r3);
+                            totalUsedWords += AiApiService.CalculateBilledWords(WordCountHelper.CountWords(cleanedTitle), titleResult);
                         }
                     }
 
@@ -186,12 +186,12 @@ namespace BelnoTo.WawiCutWrite
                     {
                         main?.SetGlobalProgressStep(++currentStep);
                         main?.SetGlobalProgressLabel("Meta Description wird erstellt");
-                        var r4 = await AiApiService.Generate("product_meta", variables, progress);
-                        if (r4.Success && !string.IsNullOrWhiteSpace(r4.Content))
+                        var metaResult = await AiApiService.Generate("product_meta", variables, progress);
+                        if (metaResult.Success && !string.IsNullOrWhiteSpace(metaResult.Content))
                         {
-                            string cleanedMeta = System.Text.RegularExpressions.Regex.Replace(r4.Content, @"<[^>]+>", "").Trim().Trim('"', '\'');
+                            string cleanedMeta = System.Text.RegularExpressions.Regex.Replace(metaResult.Content, @"<[^>]+>", "").Trim().Trim('"', '\'');
                             GeneratedMetaTextBox.Text = cleanedMeta;
-                            totalUsedWords += AiApiService.CalculateBilledWords(WordCountHelper.CountWords(cleanedMeta), r4);
+                            totalUsedWords += AiApiService.CalculateBilledWords(WordCountHelper.CountWords(cleanedMeta), metaResult);
                         }
                     }
 
@@ -324,7 +324,7 @@ namespace BelnoTo.WawiCutWrite
                         longTextWithoutFaq = longTextWithoutFaq.Substring(0, existingFaqPos).TrimEnd();
                     }
 
-                    var le = BelnoTo.WawiCreatorSuite.Manager.PromptBuilder.Instance;
+                    var promptBuilder = PromptBuilder.Instance;
                     var faqValues = new Dictionary<string, string>
                     {
                         ["faq_count"] = anzahlFragen.ToString(),
@@ -333,8 +333,8 @@ namespace BelnoTo.WawiCutWrite
                         ["text_ohne_faq"] = longTextWithoutFaq
                     };
 
-                    string faqSystemPrompt = le.BuildCall2SystemPrompt("post_faq_generate");
-                    string faqPrompt = le.BuildCall2UserPrompt("post_faq_generate", faqValues);
+                    string faqSystemPrompt = promptBuilder.BuildCall2SystemPrompt("post_faq_generate");
+                    string faqPrompt = promptBuilder.BuildCall2UserPrompt("post_faq_generate", faqValues);
                     // Built-in prompts are used when the builder returns null or empty text for
                     // "post_faq_generate".
                     if (string.IsNullOrEmpty(faqSystemPrompt))

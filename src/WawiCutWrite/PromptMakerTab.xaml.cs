@@ -564,10 +564,10 @@ Technische Details — Schreibregeln:
             string expertise = (ExpertiseComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Allgemein";
             string schreibstil = (SchreibstilComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "sachlich";
             string sprache = (SpracheComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Deutsch";
-            string textformat_name = (TextformatComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Standard";
+            string textformatName = (TextformatComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Standard";
             // If nothing is selected, the tag falls back to "Standard". That hits the default case
             // in GetFormatDetails and adds no structure block.
-            string textformat_tag = (TextformatComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "Standard";
+            string textformatTag = (TextformatComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "Standard";
             // The slider's Minimum and Maximum keep this between 50 and 1000. The cast truncates,
             // so 249.9 becomes 249.
             int textlaenge = (int)TextlaengeSlider.Value;
@@ -592,7 +592,7 @@ Technische Details — Schreibregeln:
             string spezielleAnforderungen = SpezielleAnforderungenTextBox.Text?.Trim() ?? "";
 
             // Format-Details basierend auf dem ausgewählten Format abrufen
-            string formatDetails = GetFormatDetails(textformat_tag);
+            string formatDetails = GetFormatDetails(textformatTag);
 
             string seoFormatierung = "";
 
@@ -790,7 +790,7 @@ Ueberschriften (H2):
 </seo_guidelines>
 
 <format>
-Struktur: {textformat_name}
+Struktur: {textformatName}
 Ausgabe: Reines HTML (ohne html/head/body Tags)
 Keine Markdown-Syntax verwenden
 Keine Anfuehrungszeichen im Text
@@ -1066,7 +1066,7 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
                 expertise = expertise,
                 schreibstil = schreibstil,
                 sprache = sprache,
-                textformat = textformat_name,
+                textformat = textformatName,
                 textlaenge = textlaenge,
                 anredeform = anredeform,
                 emoji = emoji,
@@ -1333,14 +1333,13 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
             }
         }
         /// <summary>
-        /// The parameters are named textstil here, but the caller passes reasoningEffort and
-        /// inhaltlicheBreite. The higher of the two decides. With both fixed at 3 the result is
-        /// "medium"; 5 or more gives "high", below 3 gives "low".
+        /// The higher of the two decides. With both fixed at 3 the result is "medium"; 5 or more
+        /// gives "high", below 3 gives "low".
         /// </summary>
-        private string GetReasoningEffort(int textstil, int inhaltlicheBreite)
+        private string GetReasoningEffort(int reasoningEffort, int inhaltlicheBreite)
         {
-            if (inhaltlicheBreite >= 5 || textstil >= 5) return "high";
-            if (inhaltlicheBreite >= 3 || textstil >= 3) return "medium";
+            if (inhaltlicheBreite >= 5 || reasoningEffort >= 5) return "high";
+            if (inhaltlicheBreite >= 3 || reasoningEffort >= 3) return "medium";
             return "low";
         }
 
@@ -1356,15 +1355,14 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
         }
 
         /// <summary>
-        /// The caller passes reasoningEffort and verbosity. With both at 3: 0.3 + 2 * 0.1 + 2 *
-        /// 0.05 = 0.6. The result is clamped to the range 0.1 to 1.0, so inputs of 1 give the floor
-        /// of 0.3 and very large inputs stop at 1.0.
+        /// With both at 3: 0.3 + 2 * 0.1 + 2 * 0.05 = 0.6. The result is clamped to the range 0.1
+        /// to 1.0, so inputs of 1 give the floor of 0.3 and very large inputs stop at 1.0.
         /// </summary>
-        private double GetTemperature(int textstil, int wortvielfalt)
+        private double GetTemperature(int reasoningEffort, int verbosity)
         {
             double baseTemp = 0.3;
-            baseTemp += (textstil - 1) * 0.1;
-            baseTemp += (wortvielfalt - 1) * 0.05;
+            baseTemp += (reasoningEffort - 1) * 0.1;
+            baseTemp += (verbosity - 1) * 0.05;
             // The clamp keeps the value inside 0.1 to 1.0 even for slider values below 1 or far
             // above 5.
             return Math.Min(1.0, Math.Max(0.1, baseTemp));
@@ -1374,9 +1372,9 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
         /// This is linear with no clamp. The fixed verbosity of 3 gives 0.45, while 10 would give
         /// 1.5.
         /// </summary>
-        private double GetFrequencyPenalty(int wortvielfalt)
+        private double GetFrequencyPenalty(int verbosity)
         {
-            return wortvielfalt * 0.15;
+            return verbosity * 0.15;
         }
 
         /// <summary>

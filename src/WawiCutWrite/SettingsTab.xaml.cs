@@ -718,7 +718,7 @@ namespace BelnoTo.WawiCutWrite
                 main.productTextBatchTab?.EnableButtons();
                 main.shopAnalyseTab.EnableButtons();
                 main.wawiArticleCleanHtmlTab.EnableButtons();
-                main.wawicutTabControl.EnableButtons();
+                main.wawiCutTab.EnableButtons();
                 main.wawiPicKatTab.EnableButtons();
                 main.layoutDesignTab?.EnableButtons();
                 main.contentPlanerTab?.TryLoadCategories();
@@ -1214,7 +1214,7 @@ namespace BelnoTo.WawiCutWrite
             string macAddress = Logging.UniqueId.GetMacAddress();
             string hardwareId = Logging.UniqueId.GetHardwareId();
 
-            var machineAdresses = $"Maschine: {machineId}, MAC-Adresse: {macAddress}, Hardware-ID: {hardwareId}";
+            var machineInfo = $"Maschine: {machineId}, MAC-Adresse: {macAddress}, Hardware-ID: {hardwareId}";
 
             var testlog = new BelnoTo.WawiCutWrite.Model.LogEntry()
             {
@@ -1230,7 +1230,7 @@ namespace BelnoTo.WawiCutWrite
                 Comment2 = "Dies ist ein Testeintrag für den Debug Modus.",
                 Comment3 = $"Weitere Informationen zum Debug Modus.",
                 AppVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(),
-                MachineName = machineAdresses,
+                MachineName = machineInfo,
                 Source = "SettingsUserControlViewModel",
                 User = Environment.UserName
             };

@@ -18,7 +18,7 @@ namespace BelnoTo.WawiCutWrite
     {
         private async Task<(AiContentExpertenResult? Result, string RawResponse)> RunAiExpertenAnalysisAsync()
         {
-            var _ld = new System.Collections.Generic.Dictionary<string, string?>
+            var variables = new System.Collections.Generic.Dictionary<string, string?>
             {
                 ["db_name"] = dbName,
                 ["db_title"] = dbTitle,
@@ -30,7 +30,7 @@ namespace BelnoTo.WawiCutWrite
             // prompt below is used only when the builder returns null or an empty string. The
             // short description is passed with HTML stripped, while the long description stays as
             // HTML, matching the "Langbeschreibung (HTML)" label in the fallback prompt.
-            string prompt = PromptBuilder.Instance.BuildCall2UserPrompt("quality_10criteria", _ld);
+            string prompt = PromptBuilder.Instance.BuildCall2UserPrompt("quality_10criteria", variables);
             if (string.IsNullOrEmpty(prompt))
             {
                 // Interpolated verbatim string: doubled braces {{ }} emit literal JSON braces and

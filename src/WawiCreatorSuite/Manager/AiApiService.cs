@@ -253,9 +253,9 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                 cleaned = Regex.Replace(cleaned, @"\*\*(.+?)\*\*", "<strong>$1</strong>");
 
                 // Teile in Paragraphen
-                var paragraphs2 = cleaned.Split(new[] { "\n\n", "\r\n\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                var result2 = new System.Text.StringBuilder();
-                foreach (var para in paragraphs2)
+                var paragraphs = cleaned.Split(new[] { "\n\n", "\r\n\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                var html = new System.Text.StringBuilder();
+                foreach (var para in paragraphs)
                 {
                     var trimmedPara = para.Trim();
                     if (string.IsNullOrWhiteSpace(trimmedPara)) continue;
@@ -263,7 +263,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                     // Schon HTML-Block? Beibehalten
                     if (trimmedPara.StartsWith("<h") || trimmedPara.StartsWith("<ul") || trimmedPara.StartsWith("<li") || trimmedPara.StartsWith("<!--"))
                     {
-                        result2.AppendLine(trimmedPara);
+                        html.AppendLine(trimmedPara);
                         continue;
                     }
 
@@ -273,7 +273,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                         // A paragraph that starts with "- " becomes a list; a non-bullet line in
                         // it closes the list, adds a p and opens a new list, which can leave an
                         // empty ul pair.
-                        result2.AppendLine("<ul>");
+                        html.AppendLine("<ul>");
                         var lines = trimmedPara.Split('\n');
                         foreach (var line in lines)
                         {
@@ -282,25 +282,25 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                             {
                                 var item = trimmedLine.Substring(2).Trim();
                                 if (!string.IsNullOrWhiteSpace(item))
-                                    result2.AppendLine($"  <li>{item}</li>");
+                                    html.AppendLine($"  <li>{item}</li>");
                             }
                             else if (!string.IsNullOrWhiteSpace(trimmedLine))
                             {
                                 // Text nach der Liste: schließe Liste, wrappe Text in <p>
-                                result2.AppendLine("</ul>");
-                                result2.AppendLine($"<p>{trimmedLine}</p>");
-                                result2.AppendLine("<ul>");
+                                html.AppendLine("</ul>");
+                                html.AppendLine($"<p>{trimmedLine}</p>");
+                                html.AppendLine("<ul>");
                             }
                         }
-                        result2.AppendLine("</ul>");
+                        html.AppendLine("</ul>");
                     }
                     else
                     {
                         // Normaler Paragraph -> in <p> wrappen
-                        result2.AppendLine($"<p>{trimmedPara}</p>");
+                        html.AppendLine($"<p>{trimmedPara}</p>");
                     }
                 }
-                cleaned = result2.ToString().Trim();
+                cleaned = html.ToString().Trim();
             }
 
             // Turns ASCII spellings back into umlauts; "fuer " needs the trailing space so it

@@ -52,11 +52,11 @@ namespace BelnoTo.WawiCreatorSuite.Manager
             var result = new PostGenFilterResult();
             int problemCount = 0;
 
-            // Checks on combined see both texts, while checks on shortCombined see only longText;
-            // despite its name, shortCombined holds the stripped long description.
+            // Checks on combined see both texts, while checks on longPlain see only the stripped
+            // long description.
             string combinedRaw = longText + "\n" + shortText;
             string combined = StripHtml(combinedRaw);
-            string shortCombined = StripHtml(longText ?? "");
+            string longPlain = StripHtml(longText ?? "");
 
             // An empty text gets score -1 rather than 0, so callers can tell "nothing to rate"
             // from "rated badly".
@@ -69,8 +69,8 @@ namespace BelnoTo.WawiCreatorSuite.Manager
             }
 
             // A missing long description costs 6 problems, 18 points, because every check that
-            // runs on shortCombined then finds nothing.
-            if (string.IsNullOrWhiteSpace(shortCombined))
+            // runs on longPlain then finds nothing.
+            if (string.IsNullOrWhiteSpace(longPlain))
             {
                 result.Criteria.Add(PostGenCriteriaItem.Fail("Keine Langbeschreibung vorhanden - Analyse nur auf Kurzbeschreibung", 20));
                 problemCount += 6;
@@ -109,7 +109,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
 
             // Only duplicates inside the long description are found; a sentence repeated between
             // the long and short text is not.
-            var repeated = FindRepeatedSentences(shortCombined);
+            var repeated = FindRepeatedSentences(longPlain);
             if (repeated.Count > 0)
             {
                 foreach (var r in repeated.Take(3))
@@ -124,11 +124,11 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                 result.Criteria.Add(PostGenCriteriaItem.Ok("Wiederholungs-Check: keine doppelten Saetze"));
             }
 
-            var diseCount = CountDieseSatzanfaenge(shortCombined);
-            if (diseCount > 0)
+            var dieseCount = CountDieseSatzanfaenge(longPlain);
+            if (dieseCount > 0)
             {
-                result.Criteria.Add(PostGenCriteriaItem.Warning($"{diseCount} Satzanfaenge mit Diese/Dieser/Dieses + Substantiv", diseCount * 3));
-                problemCount += diseCount;
+                result.Criteria.Add(PostGenCriteriaItem.Warning($"{dieseCount} Satzanfaenge mit Diese/Dieser/Dieses + Substantiv", dieseCount * 3));
+                problemCount += dieseCount;
             }
             else
             {
@@ -146,7 +146,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                 result.Criteria.Add(PostGenCriteriaItem.Ok("Anrede konsistent"));
             }
 
-            var avgLen = CalculateAverageSentenceLength(shortCombined);
+            var avgLen = CalculateAverageSentenceLength(longPlain);
             // An average of 0 means no sentences, and it adds neither an Ok item nor a warning.
             if (avgLen >= 10 && avgLen <= 20)
             {
@@ -161,7 +161,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
                 problemCount += 1;
             }
 
-            var longSentences = FindLongSentences(shortCombined, 40);
+            var longSentences = FindLongSentences(longPlain, 40);
             if (longSentences.Count > 0)
             {
                 foreach (var s in longSentences.Take(3))
@@ -180,7 +180,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
 
             // Words that also appear in the input pool are left out, so product terms copied from
             // the source are never flagged as overused.
-            var overused = FindOverusedWords(shortCombined, inputPool ?? "");
+            var overused = FindOverusedWords(longPlain, inputPool ?? "");
             if (overused.Count > 0)
             {
                 foreach (var (word, count) in overused.Take(3))
@@ -210,7 +210,7 @@ namespace BelnoTo.WawiCreatorSuite.Manager
 
             // A rate of 0.2 or less passes, up to 0.35 costs 2 problems, and above that 4; e.g. 3
             // passive sentences out of 8 is 0.375 and fails.
-            var passiveRate = CalculatePassiveRate(shortCombined);
+            var passiveRate = CalculatePassiveRate(longPlain);
             if (passiveRate <= 0.2)
             {
                 result.Criteria.Add(PostGenCriteriaItem.Ok($"Passiv-Anteil: {passiveRate * 100:F0}% (aktiv-dominiert)"));

@@ -299,19 +299,19 @@ namespace BelnoTo.WawiCreatorSuite.Manager
 
             // One config object is shared by all six profiles; changing it for one changes it for
             // all.
-            var Call2 = new CallConfig
+            var call2 = new CallConfig
             {
                 SystemBlocks = new List<string> { "role", "legal_framework", "output_format_html" },
                 SystemPrefix = "Erstelle einen Produkttext.",
                 UserTemplate = "Produkt: {{artikelname}}\nHersteller: {{hersteller}}\nKategorie: {{hauptkategorie}}"
             };
 
-            _profiles["product_long"] = new ProfileConfig { Call2 = Call2 };
-            _profiles["product_short"] = new ProfileConfig { Call2 = Call2 };
-            _profiles["product_title"] = new ProfileConfig { Call2 = Call2 };
-            _profiles["product_meta"] = new ProfileConfig { Call2 = Call2 };
-            _profiles["blog"] = new ProfileConfig { Call2 = Call2 };
-            _profiles["category"] = new ProfileConfig { Call2 = Call2 };
+            _profiles["product_long"] = new ProfileConfig { Call2 = call2 };
+            _profiles["product_short"] = new ProfileConfig { Call2 = call2 };
+            _profiles["product_title"] = new ProfileConfig { Call2 = call2 };
+            _profiles["product_meta"] = new ProfileConfig { Call2 = call2 };
+            _profiles["blog"] = new ProfileConfig { Call2 = call2 };
+            _profiles["category"] = new ProfileConfig { Call2 = call2 };
         }
 
         private class ProfileConfig

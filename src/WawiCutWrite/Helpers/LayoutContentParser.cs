@@ -284,17 +284,17 @@ namespace BelnoTo.WawiCutWrite.Helpers
                     // next paragraph as its answer, so an intro paragraph does not shift the pairs.
                     // The last paragraph is never read as a question, so the fallback to an empty
                     // answer never applies.
-                    string q = StripHtml(block.Paragraphs[i]);
-                    string a = i + 1 < block.Paragraphs.Count
+                    string question = StripHtml(block.Paragraphs[i]);
+                    string answer = i + 1 < block.Paragraphs.Count
                         ? StripHtml(block.Paragraphs[i + 1])
                         : "";
 
-                    // q is already stripped, so the "<strong>" test only matches if the text
+                    // The question is already stripped, so the "<strong>" test only matches if the text
                     // itself contains that string; in practice only questions ending in "?" are
                     // kept.
-                    if (q.EndsWith("?") || q.Contains("<strong>"))
+                    if (question.EndsWith("?") || question.Contains("<strong>"))
                     {
-                        faq.Items.Add(new FaqItem { Question = q, Answer = a });
+                        faq.Items.Add(new FaqItem { Question = question, Answer = answer });
                         i++;
                     }
                 }

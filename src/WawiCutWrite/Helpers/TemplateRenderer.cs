@@ -46,13 +46,13 @@ public static class TemplateRenderer
         // (alter Generierungs-Bug), Section 1 säubern bevor Loop greift
         if (content.Highlight != null && content.Sections.Count > 0 && html.Contains("{{#hero.highlight}}"))
         {
-            var sec0 = content.Sections[0];
+            var firstSection = content.Sections[0];
             // Falls Section 1 mit dem Quote beginnt → raus
-            if (sec0.Paragraphs.Count > 0 && sec0.Paragraphs[0] == content.Highlight.Text)
+            if (firstSection.Paragraphs.Count > 0 && firstSection.Paragraphs[0] == content.Highlight.Text)
             {
-                sec0.Paragraphs.RemoveAt(0);
+                firstSection.Paragraphs.RemoveAt(0);
                 // Wenn Section jetzt leer ist → komplett raus
-                if (sec0.Paragraphs.Count == 0 && sec0.ListItems.Count == 0)
+                if (firstSection.Paragraphs.Count == 0 && firstSection.ListItems.Count == 0)
                     content.Sections.RemoveAt(0);
             }
         }
