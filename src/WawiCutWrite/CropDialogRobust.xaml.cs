@@ -275,7 +275,7 @@ namespace BelnoTo.WawiCutWrite
             _backgroundColorRect = new Rectangle
             {
                 Fill = _isTransparentBg
-                    ? (Brush)Brushes.Transparent
+                    ? Brushes.Transparent
                     : new SolidColorBrush(_currentBgColor),
                 IsHitTestVisible = false
             };
@@ -321,8 +321,8 @@ namespace BelnoTo.WawiCutWrite
             }
             else
             {
-                double scaleByWidth = _canvasWidth * 0.8 / (double)_originalImage.PixelWidth;
-                double scaleByHeight = _canvasHeight * 0.8 / (double)_originalImage.PixelHeight;
+                double scaleByWidth = _canvasWidth * 0.8 / _originalImage.PixelWidth;
+                double scaleByHeight = _canvasHeight * 0.8 / _originalImage.PixelHeight;
                 _viewScale = Math.Min(scaleByWidth, scaleByHeight);
                 _viewScale = Math.Max(0.05, Math.Min(1.0, _viewScale));
             }
@@ -944,7 +944,7 @@ namespace BelnoTo.WawiCutWrite
                 double imgWidth = _imageControl.Width;
                 // Example: a 2000 px wide image shown 500 px wide gives scaleToOriginal 4, so a
                 // frame 100 px from the image's left edge starts at source x 400.
-                double scaleToOriginal = (double)_originalImage.PixelWidth / imgWidth;
+                double scaleToOriginal = _originalImage.PixelWidth / imgWidth;
 
                 double cropX = (selLeft - imgX) * scaleToOriginal;
                 double cropY = (selTop - imgY) * scaleToOriginal;
@@ -1002,11 +1002,11 @@ namespace BelnoTo.WawiCutWrite
                 }
 
                 // Bild-Originalbereich auf Output skalieren (Zuschneiden auf Rahmen-Dimensionen)
-                double targetScaleX = (double)outputWidth / cropW;
+                double targetScaleX = outputWidth / cropW;
                 // X and Y are scaled separately, so a frame whose aspect ratio differs from the
                 // output size stretches the image. Example: cropW 750 and outputWidth 1000 gives
                 // targetScaleX 1.333.
-                double targetScaleY = (double)outputHeight / cropH;
+                double targetScaleY = outputHeight / cropH;
                 
                 // The whole source image is drawn shifted by the crop offset so the crop origin
                 // lands at (0,0). A negative cropX (frame left of the image) gives a positive
@@ -1185,7 +1185,7 @@ namespace BelnoTo.WawiCutWrite
 
             if (_backgroundColorRect != null)
                 _backgroundColorRect.Fill = isTransparent
-                ? (Brush)Brushes.Transparent
+                ? Brushes.Transparent
                 : new SolidColorBrush(color);
 
             // Schachbrett nur anzeigen wenn f3r-Freistellung UND Transparenz aktiv

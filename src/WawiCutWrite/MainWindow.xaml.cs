@@ -404,8 +404,7 @@ namespace BelnoTo.WawiCutWrite
                 LicenseStatusFooter.Foreground = Brushes.Orange;
             }
 
-            string productType = "Vollversion";
-            ProductStatusFooter.Text = "Produkt: " + productType;
+            ProductStatusFooter.Text = "Produkt: Vollversion";
             ProductStatusFooter.Foreground = Brushes.White;
 
             // Kontingent-Anzeige - zeigt je nach Lizenz-Status Trial oder Abo-Kontingent
@@ -1065,8 +1064,7 @@ namespace BelnoTo.WawiCutWrite
                 // A success message shows "Fertig!" as the overlay heading, and the requested
                 // title appears inside the box. Other types show their default title in both
                 // places unless a title is given.
-                string narrowText = (type == OverlayMessageType.Success) ? "Fertig!" : defaultTitle;
-                GlobalProgressText.Text = narrowText;
+                GlobalProgressText.Text = type == OverlayMessageType.Success ? "Fertig!" : defaultTitle;
                 GlobalProgressText.Foreground = Brush(bdHex);
                 GlobalProgressStep.Text = "";
 

@@ -380,8 +380,7 @@ namespace BelnoTo.WawiCutWrite
 
                         // The new long text is only placed in the textbox. This method saves no KI
                         // version.
-                        string newLongText = longTextWithoutFaq.TrimEnd() + "\n" + faqContent;
-                        GeneratedLongTextBox.Text = newLongText;
+                        GeneratedLongTextBox.Text = longTextWithoutFaq.TrimEnd() + "\n" + faqContent;
 
                         // Billing here is the raw word count of the FAQ HTML. It does not go
                         // through CalculateBilledWords, unlike the auto workflow.

@@ -1141,8 +1141,7 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
                 // Alle Werte aus JSON auslesen
                 if (promptData.TryGetProperty("expertise", out var expertise))
                 {
-                    string expertiseValue = expertise.GetString();
-                    SetComboBoxValue(ExpertiseComboBox, expertiseValue);
+                    SetComboBoxValue(ExpertiseComboBox, expertise.GetString());
                 }
 
                 if (promptData.TryGetProperty("schreibstil", out var schreibstil))
@@ -1163,22 +1162,19 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
 
                 if (promptData.TryGetProperty("sprache", out var sprache))
                 {
-                    string spracheValue = sprache.GetString();
-                    SetComboBoxValue(SpracheComboBox, spracheValue);
+                    SetComboBoxValue(SpracheComboBox, sprache.GetString());
                 }
 
                 if (promptData.TryGetProperty("textformat", out var textformat))
                 {
-                    string textformatValue = textformat.GetString();
-                    SetComboBoxValue(TextformatComboBox, textformatValue);
+                    SetComboBoxValue(TextformatComboBox, textformat.GetString());
                 }
 
                 if (promptData.TryGetProperty("textlaenge", out var textlaenge))
                 {
-                    int laenge = textlaenge.GetInt32();
                     // The slider coerces out-of-range values into 50 to 1000. A non-integer number
                     // throws.
-                    TextlaengeSlider.Value = laenge;
+                    TextlaengeSlider.Value = textlaenge.GetInt32();
                 }
 
                 if (promptData.TryGetProperty("anredeform", out var anredeform))
@@ -1193,14 +1189,12 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
 
                 if (promptData.TryGetProperty("cta", out var cta))
                 {
-                    string ctaValue = cta.GetString();
-                    SetComboBoxValue(CallToActionComboBox, ctaValue);
+                    SetComboBoxValue(CallToActionComboBox, cta.GetString());
                 }
 
                 if (promptData.TryGetProperty("emoji", out var emoji))
                 {
-                    string emojiValue = emoji.GetString();
-                    SetComboBoxValue(EmojiComboBox, emojiValue);
+                    SetComboBoxValue(EmojiComboBox, emoji.GetString());
                 }
 
                 if (promptData.TryGetProperty("seoFettAktiv", out var seoFettAktiv))
@@ -1256,9 +1250,8 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
 
                 if (promptData.TryGetProperty("shortDescLength", out var shortDescLength))
                 {
-                    int shortDescLengthValue = shortDescLength.GetInt32();
                     // The slider coerces into 10 to 200.
-                    ShortDescLengthSlider.Value = shortDescLengthValue;
+                    ShortDescLengthSlider.Value = shortDescLength.GetInt32();
                 }
 
                 if (promptData.TryGetProperty("shortDescFormat", out var shortDescFormat))
@@ -1282,8 +1275,7 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
 
                 if (promptData.TryGetProperty("spezielleAnforderungen", out var spezielleAnforderungen))
                 {
-                    string anforderungenValue = spezielleAnforderungen.GetString() ?? "";
-                    SpezielleAnforderungenTextBox.Text = anforderungenValue;
+                    SpezielleAnforderungenTextBox.Text = spezielleAnforderungen.GetString() ?? "";
                 }
             }
             catch (Exception ex)

@@ -31,8 +31,7 @@ namespace BelnoTo.WawiCutWrite
                 var json = await response.Content.ReadAsStringAsync();
                 // Deserialisation is case-sensitive by default, so the JSON property names must
                 // match the CyvinixRelease properties exactly; a body of "null" yields null.
-                var releases = JsonSerializer.Deserialize<List<CyvinixRelease>>(json);
-                return releases;
+                return JsonSerializer.Deserialize<List<CyvinixRelease>>(json);
             }
         }
 
@@ -47,8 +46,7 @@ namespace BelnoTo.WawiCutWrite
                 response.EnsureSuccessStatusCode();
                 // Deserialisieren
                 var json = await response.Content.ReadAsStringAsync();
-                var changes = JsonSerializer.Deserialize<List<CyvinixChange>>(json);
-                return changes;
+                return JsonSerializer.Deserialize<List<CyvinixChange>>(json);
             }
         }
 
@@ -64,8 +62,7 @@ namespace BelnoTo.WawiCutWrite
                 var response = await client.GetAsync(url);
                 response.EnsureSuccessStatusCode();
                 var json = await response.Content.ReadAsStringAsync();
-                var changes = JsonSerializer.Deserialize<List<CyvinixChange>>(json);
-                return changes;
+                return JsonSerializer.Deserialize<List<CyvinixChange>>(json);
             }
         }
 

@@ -235,7 +235,7 @@ namespace BelnoTo.WawiCutWrite
 
                 Logging.Logger.WriteLog(
                     $"Schema-Prüfung: {okCount}/{totalCount} OK" + (hasProblems ? " – Abweichungen gefunden" : " – Alles in Ordnung"),
-                    0, "", (string)null, "Methode: RunSchemaValidationAnimatedAsync", "Klasse: SettingsTab");
+                    0, "", null, "Methode: RunSchemaValidationAnimatedAsync", "Klasse: SettingsTab");
 
                 // Ohne Abweichungen nach 10 Sekunden automatisch einklappen (Token kann abgebrochen werden)
                 if (!hasProblems)

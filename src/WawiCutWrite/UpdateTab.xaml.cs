@@ -32,8 +32,7 @@ namespace BelnoTo.WawiCutWrite
 
         private void LoadCurrentVersion()
         {
-            var currentVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "Unbekannt";
-            CurrentVersionText.Text = currentVersion;
+            CurrentVersionText.Text = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "Unbekannt";
         }
 
         /// <summary>

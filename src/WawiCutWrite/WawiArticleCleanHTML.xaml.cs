@@ -1966,13 +1966,13 @@ namespace BelnoTo.WawiCutWrite
 
             for (int i = 0; i < chars.Length; i++)
             {
-                int val = (int)chars[i];
+                int val = chars[i];
 
                 // When a character 194 is followed by 174, 169 or 176, the 194 is dropped and only
                 // the second character is kept.
                 if (val == 194 && i + 1 < chars.Length)
                 {
-                    int nextVal = (int)chars[i + 1];
+                    int nextVal = chars[i + 1];
                     if (nextVal == 174 || nextVal == 169 || nextVal == 176)
                     {
                         result.Append(chars[i + 1]);
@@ -1983,7 +1983,7 @@ namespace BelnoTo.WawiCutWrite
 
                 if (val == 195 && i + 1 < chars.Length)
                 {
-                    int nextVal = (int)chars[i + 1];
+                    int nextVal = chars[i + 1];
                     if (nextVal >= 128 && nextVal <= 191)
                     {
                         // When the first character is 195 and the next is between 128 and 191, the

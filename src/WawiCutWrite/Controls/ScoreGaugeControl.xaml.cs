@@ -157,7 +157,7 @@ namespace BelnoTo.WawiCutWrite.Controls
 
         // --- Needle ---
 
-        private double _currentNeedleAngle = 180; // start at 0%
+        private double _currentNeedleAngle = StartDeg; // start at 0%
 
         private void UpdateNeedle(int score, bool animate)
         {
@@ -198,7 +198,7 @@ namespace BelnoTo.WawiCutWrite.Controls
                 NeedleShape.RenderTransform = rotate;
 
                 // Compute static polygon at 180 deg (pointing left = score 0); rotation delta = targetDeg - 180
-                double baseAngle = 180 * Math.PI / 180.0;
+                double baseAngle = StartDeg * Math.PI / 180.0;
                 double bTipX = CX + tipR * Math.Cos(baseAngle);
                 double bTipY = CY + tipR * Math.Sin(baseAngle);
                 double bTailX = CX - tailR * Math.Cos(baseAngle);
@@ -209,8 +209,7 @@ namespace BelnoTo.WawiCutWrite.Controls
                 double bSx2 = CX - spreadR * Math.Cos(bPerp);
                 double bSy2 = CY - spreadR * Math.Sin(bPerp);
 
-                var baseShape = NeedleShape;
-                baseShape.Points = new PointCollection
+                NeedleShape.Points = new PointCollection
                 {
                     new Point(bTipX, bTipY),
                     new Point(bSx1, bSy1),
@@ -218,8 +217,8 @@ namespace BelnoTo.WawiCutWrite.Controls
                     new Point(bSx2, bSy2)
                 };
 
-                double fromDelta = _currentNeedleAngle - 180;
-                double toDelta = targetAngleDeg - 180;
+                double fromDelta = _currentNeedleAngle - StartDeg;
+                double toDelta = targetAngleDeg - StartDeg;
 
                 var anim = new DoubleAnimation
                 {
@@ -257,14 +256,13 @@ namespace BelnoTo.WawiCutWrite.Controls
 
         private static Geometry BuildArc(int fromPercent, int toPercent, double radius = Radius, double strokeIgnore = 0)
         {
-            double r = radius;
             double startRad = PercentToRad(fromPercent);
             double endRad = PercentToRad(toPercent);
 
             double sweepRad = endRad - startRad;
 
-            Point start = new Point(CX + r * Math.Cos(startRad), CY + r * Math.Sin(startRad));
-            Point end = new Point(CX + r * Math.Cos(endRad), CY + r * Math.Sin(endRad));
+            Point start = new Point(CX + radius * Math.Cos(startRad), CY + radius * Math.Sin(startRad));
+            Point end = new Point(CX + radius * Math.Cos(endRad), CY + radius * Math.Sin(endRad));
 
             bool isLargeArc = Math.Abs(sweepRad) > Math.PI;
 
@@ -277,7 +275,7 @@ namespace BelnoTo.WawiCutWrite.Controls
             figure.Segments.Add(new ArcSegment
             {
                 Point = end,
-                Size = new Size(r, r),
+                Size = new Size(radius, radius),
                 SweepDirection = SweepDirection.Clockwise,
                 IsLargeArc = isLargeArc
             });
