@@ -66,7 +66,7 @@ namespace BelnoTo.WawiCutWrite
         // Analyse-Ergebnis
         private CategoryAnalysisResult? currentAnalysisResult = null;
 
-        // 🆕 LEHRBEISPIEL - Maximaler Prompt (Gold Standard Test-Text)
+        // LEHRBEISPIEL - Maximaler Prompt (Gold Standard Test-Text)
         private const string GOLD_STANDARD_CATEGORY_TEXT = @"<h2>1D- und 2D-Scanner fuer Montage und Integration</h2>
 <p>Einbauscanner sind Scan-Module, die direkt in Kassensysteme, Automaten, Kioske oder industrielle Geraete integriert werden. Im Gegensatz zu tragbaren Handscanern arbeiten sie aus fester Position: Der Barcode wird zum Scanner gebracht, nicht umgekehrt. Das macht sie ideal fuer Checkout-Counter, wo Geschwindigkeit und Zuverlaessigkeit zaehlen.</p>
 
@@ -81,7 +81,7 @@ namespace BelnoTo.WawiCutWrite
 <h2>Scan-Entfernung und Erfassungsfeld</h2>
 <p>Die Scan-Entfernung legt fest, aus welcher Distanz der Scanner noch zuverlaessig Barcodes erfasst. Standard-Modelle arbeiten im Nahbereich von wenigen Zentimetern bis etwa 30 Zentimeter – typisch fuer Kassencounter und Kassenautomaten. Wide-Angle-Ausfuehrungen (WA) vergroessern das Erfassungsfeld und erlauben Scans aus flacheren Winkeln. Das ist praktisch, wenn Kunden die Barcode-Ausrichtung nicht exakt kontrollieren. Bei langen Warteschlangen und hohem Durchsatz waehlen Sie ein Wide-Angle-Modell – es reduziert Fehlversuche durch unguenstige Winkel und beschleunigt den Scan-Prozess.</p>";
         
-        // 🆕 SYNCHRONISATION zwischen Tabs
+        // SYNCHRONISATION zwischen Tabs
         private bool isUpdatingSyncTabs = false;
         private int previousTabIndex = 0;
 
@@ -96,7 +96,7 @@ namespace BelnoTo.WawiCutWrite
             // Versions-Wiederherstellung aus dem Undo-Button übernehmen
             UndoButtonBehavior.VersionRestoreRequested += OnVersionRestoreRequested;
 
-            // 🆕 Wenn der Tab sichtbar wird: Dropdown neu laden und Entwicklermodus anwenden
+            // Wenn der Tab sichtbar wird: Dropdown neu laden und Entwicklermodus anwenden
             IsVisibleChanged += (s, e) =>
             {
                 if (IsVisible && currentKKategorie > 0)

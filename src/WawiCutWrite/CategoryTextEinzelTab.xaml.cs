@@ -327,7 +327,7 @@ namespace BelnoTo.WawiCutWrite
                 string shopBaseUrl = GetCatShopBaseUrl();
 
                 // Artikel-Daten für LinkingService vorbereiten (höchstens 2 Artikel)
-                var articlesForLinking = selected.Take(2).Select(a => new LinkCandidate
+                var articlesForLinking = selected.Take(MAX_LINK_ARTICLES).Select(a => new LinkCandidate
                 {
                     KArtikel = a.KArtikel,
                     Artikelnummer = a.Artikelnummer,

@@ -577,7 +577,6 @@ Technische Details — Schreibregeln:
             string cta = (CallToActionComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Kein Call-to-Action";
             bool seoFettAktiv = SeoFettRadio.IsChecked == true;
 
-            // Neue Felder
             bool generateShortDesc = GenerateShortDescCheckBox.IsChecked == true;
             bool generateLongDesc = GenerateLongDescCheckBox.IsChecked == true;
             bool generateTitleTag = GenerateTitleTagCheckBox.IsChecked == true;
@@ -1227,7 +1226,6 @@ Die Kategorie-Hierarchie gibt dir den wichtigsten Hinweis darauf, wer der Kaeufe
                     KiReduzierenCheckBox.IsChecked = true;
                 }
 
-                // Neue Felder laden
                 if (promptData.TryGetProperty("generateShortDesc", out var generateShortDesc))
                 {
                     GenerateShortDescCheckBox.IsChecked = generateShortDesc.GetBoolean();

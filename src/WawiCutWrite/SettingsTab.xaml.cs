@@ -2026,8 +2026,6 @@ namespace BelnoTo.WawiCutWrite
         {
         }
 
-        private void Placeholder_Stufe2_Entfernt() { }
-
         #endregion
 
         #region SettingsTab - Claude-Account & Modell-Auswahl
